@@ -1,0 +1,125 @@
+// Stand-in for the field data loggers (see Device.cs): a console program that listens on
+// 127.0.0.1 ports, one per emulated device and protocol front.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace DeviceStandIn
+{
+    public static class Program
+    {
+        /// <summary>
+        /// DeviceStandIn DATAFOLDER FRONT:PORT[:PASSWORD] ...
+        /// Each front serves its own subfolder DATAFOLDER/KIND, KIND being the front's device.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.WriteLine("usage: DeviceStandIn DATAFOLDER FRONT:PORT[:PASSWORD] ...");
+                return 1;
+            }
+            foreach (string arg in args)
+            {
+                if (arg == args[0])
+                    continue;
+                string[] parts = arg.Split(':');
+                var device = new Device(DeviceKind(parts[0]), Path.Combine(args[0], DeviceKind(parts[0])));
+                if (parts.Length > 2)
+                    device.Password = parts[2];
+                Listener.Start(device, parts[0], int.Parse(parts[1]));
+                Console.WriteLine("listening: " + parts[0] + " on 127.0.0.1:" + parts[1]);
+            }
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+
+        /// <summary>
+        /// The device a front belongs to: "modbus-xpert" serves the xpert device's files.
+        /// </summary>
+        public static string DeviceKind(string front)
+        {
+            int dash = front.IndexOf('-');
+            return dash < 0 ? front : front.Substring(dash + 1);
+        }
+    }
+
+    /// <summary>
+    /// Accepts connections on one 127.0.0.1 port and hands each to its front on its own thread.
+    /// </summary>
+    public class Listener
+    {
+        private readonly TcpListener listener;
+        private readonly Device device;
+        private readonly string front;
+
+        private Listener(Device device, string front, int port)
+        {
+            this.device = device;
+            this.front = front;
+            listener = new TcpListener(IPAddress.Loopback, port);
+        }
+
+        public int Port
+        {
+            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        }
+
+        /// <summary>
+        /// Starts serving; port 0 picks a free port (see Port).
+        /// </summary>
+        public static Listener Start(Device device, string front, int port)
+        {
+            var l = new Listener(device, front, port);
+            l.listener.Start();
+            new Thread(l.AcceptLoop) { IsBackground = true }.Start();
+            return l;
+        }
+
+        public void Stop()
+        {
+            listener.Stop();
+        }
+
+        private void AcceptLoop()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = listener.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                try
+                {
+                    NetworkStream stream = client.GetStream();
+                    switch (front)
+                    {
+                        // Each front adds its case here: case "xpert": new XpertConsole(device, stream).Run(); break;
+                        default:
+                            device.Print("unknown front " + front);
+                            break;
+                    }
+                }
+                catch (Exception e)
+                {
+                    device.Print("connection ended: " + e.Message);
+                }
+            }
+        }
+    }
+}
