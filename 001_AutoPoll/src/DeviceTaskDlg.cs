@@ -870,10 +870,9 @@ public class DeviceTaskDlg : TaskDlg {
 
 		// store the action and transfer info
 		task.Action = cbAction.SelectedIndex;
-		// TryParse writes zero on failure, overwriting the old value, so a non-numeric offset is
-		// saved as 0.
-		int value = task.LocalTimeOffset;
-		Int32.TryParse(textLocalTimeOffset.Text, out value);
+		// A non-numeric offset keeps the old value.
+		int value;
+		if (!Int32.TryParse(textLocalTimeOffset.Text, out value)) value = task.LocalTimeOffset;
 		task.LocalTimeOffset = value;
 		task.LocalFile = textLocalFile.Text;
 		task.RemoteFile = textRemoteFile.Text;

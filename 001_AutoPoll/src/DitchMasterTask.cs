@@ -8,7 +8,7 @@ namespace AutoPoll
     /// The sensor data reader for DitchMaster
     /// </summary>
     [Serializable]
-    class DitchMasterTask : SDRTask
+    public class DitchMasterTask : SDRTask
     {
         /// <summary>
         /// Constructor

@@ -23,7 +23,7 @@ namespace AutoPoll
 				string path = APRegistry.DefaultEventLogFile;
 
 				OpenFileDialog dlg = new OpenFileDialog();
-				dlg.DefaultExt = "pol";
+				dlg.DefaultExt = "txt";
 				dlg.Filter = @"Text files (*.txt)|*.txt|All files (*.*)|*.*";
 				dlg.FileName = Path.GetFileName( path );
 				dlg.InitialDirectory = Path.GetDirectoryName( path );

@@ -1,7 +1,4 @@
 using System;
-using Modbus;
-using Monitor;
-using Resources;
 
 namespace AutoPoll
 {

@@ -132,7 +132,7 @@ namespace AutoPoll
 				if (this.dlType == EDownloadTypes.WholeLog)
 					download.Span = EDownloadSpans.WholeLog;
 				else
-					download.Span = EDownloadSpans.OpenRange;
+					download.Span = EDownloadSpans.StartTimeToEndTime;
 				download.StartTime = this.GetStartTime(dtScheduled);
 				download.EndTime = this.GetEndTime(dtScheduled);
 				download.Start();
@@ -191,7 +191,7 @@ namespace AutoPoll
 		                if (this is WaterMonitorTask)
 		                    converter.DeviceType = Garvevex.SDR.EDeviceTypes.WaterMonitor;
 		                else if (this is DitchMasterTask)
-		                    converter.DeviceType = Garvevex.SDR.EDeviceTypes.DitchMasterRTU;
+		                    converter.DeviceType = Garvevex.SDR.EDeviceTypes.DitchMaster;
 
 						converter.InputFileName = download.FileName;
 						converter.RightDigits = this.rightDigits;
@@ -202,7 +202,7 @@ namespace AutoPoll
 						// it.
 						converter.Append = true;
 						converter.Content = this.content;
-		                converter.Format = (dlFormat == EDownloadFormats.SDFlat ? EExportFormats.SDFlat : EExportFormats.Flat);
+		                converter.Format = (dlFormat == EDownloadFormats.Group ? EExportFormats.Group : EExportFormats.Flat);
 						converter.SeparateDateTime = this.separateDateTime;
 		                converter.ConvertToLogEntryCollection = false;
 						converter.Start();
@@ -297,13 +297,13 @@ namespace AutoPoll
 				
 				status = "Connected.";
 		
-				// Anything other than Events or AllLogs, including CurrentData, downloads the
+				// Anything other than Events or Both, including Data, downloads the
 				// "data" log.
 				if (content == EDownloadContents.Events)
 				{
 					download.LogFile = "events";
 				}
-				else if (content == EDownloadContents.AllLogs)
+				else if (content == EDownloadContents.Both)
 				{
 					download.LogFile = "all";
 				}
@@ -1021,10 +1021,10 @@ namespace AutoPoll
 				sched.Time = new TimeSpan(r.ReadInt64());
 				sched.Interval = new TimeSpan(r.ReadInt64());
 				// Older files count total attempts, while schedules count repeats after the first
-				// try, so a stored 3 becomes 2 retries. A stored 0 gives -1.
-				sched.Retries = r.ReadInt32()-1;  // upgrade to SDRPoll 5.2.5.5 retry semantics - retries are repeats after initial attempt
+				// try, so a stored 3 becomes 2 retries. A stored 0 gives 0.
+				sched.Retries = Math.Max(0, r.ReadInt32()-1);  // upgrade to SDRPoll 5.2.5.5 retry semantics - retries are repeats after initial attempt
 
-				Action = (EActions)EActions.Download;
+				Action = (int)EDeviceActions.DownloadLog;
 				DownloadType = (EDownloadTypes)r.ReadInt32();
 				// The span is stored in ticks, so the raw Int64 goes straight into the TimeSpan
 				// constructor without any unit scaling.
@@ -1098,9 +1098,9 @@ namespace AutoPoll
 		{
 			// Set up defaults to match the old core
 			protocol = Garvevex.SDR.EProtocols.SCP;
-			dlFormat = EDownloadFormats.SDFlatInterleaved;
+			dlFormat = EDownloadFormats.Flat;
 			rightDigits = 2;
-			content = EDownloadContents.CurrentData;
+			content = EDownloadContents.Data;
 			dualSensorEnabled = false;
 			separateDateTime = true;
 			localFile = "setup.txt";

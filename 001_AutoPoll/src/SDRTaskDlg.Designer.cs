@@ -185,6 +185,7 @@ namespace AutoPoll
             // 
             // cbContent
             // 
+            this.cbContent.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbContent.FormattingEnabled = true;
             this.cbContent.Location = new System.Drawing.Point(200, 259);
             this.cbContent.Name = "cbContent";

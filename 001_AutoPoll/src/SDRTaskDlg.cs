@@ -71,7 +71,7 @@ namespace AutoPoll
             if (!DesignMode)
             {
                 cbProtocol.DataSource = Enum.GetNames(typeof(Garvevex.SDR.EProtocols));
-                cbDownloadFormat.DataSource = Enum.GetNames(typeof(EExportFormats));
+                cbDownloadFormat.DataSource = Enum.GetNames(typeof(EDownloadFormats));
                 cbContent.DataSource = Enum.GetNames(typeof(EDownloadContents));
             }
 
@@ -223,7 +223,7 @@ namespace AutoPoll
                         APRegistry.Timeout            = dlgRedirector.Timeout;
                     }
                     break;
-                case (int)EConnections.DirectIP:
+                case (int)EConnections.TCPIP:
                     if (((Form)dlgSerialPortIP).ShowDialog() == DialogResult.OK)
                     {
                         APRegistry.IPAddress = dlgSerialPortIP.IPAddress;
@@ -249,7 +249,7 @@ namespace AutoPoll
             // Update controls
             btnProtocol.Enabled = enable;
 
-            if (cbAction.SelectedIndex == (int)EActions.Download)
+            if (cbAction.SelectedIndex == (int)EDeviceActions.DownloadLog)
             {
                 cbDownloadFormat.Enabled = !enable;
                 textRightDigits.Enabled = !enable;
@@ -262,10 +262,10 @@ namespace AutoPoll
 
         protected void UpdateConnectionDialogs()
         {
-            // With the Direct protocol, the port settings are forced to the SDRDirectSettings and
+            // With the SCP protocol, the port settings are forced to the SDRDirectSettings and
             // SDRModemSettings defaults and locked. Values the user typed earlier in those fields
             // are overwritten. Modem flow control stays editable.
-            if (cbProtocol.SelectedIndex == (int)Garvevex.SDR.EProtocols.Direct)
+            if (cbProtocol.SelectedIndex == (int)Garvevex.SDR.EProtocols.SCP)
             {
 
                 SDRDirectSettings direct = new SDRDirectSettings();
@@ -302,9 +302,9 @@ namespace AutoPoll
                 dlgModem.dlgSerialPort.textBaudRate.Enabled = true;
 
                 // Data bits and stop bits follow the Modbus framing chosen in dlgModbus: RTU gives
-                // 7 and Two, anything else gives 8 and One. The modem port copies whatever the
+                // 8 and Two, anything else gives 7 and One. The modem port copies whatever the
                 // direct port got.
-                dlgSerialPort.DataBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? 7 : 8;
+                dlgSerialPort.DataBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? 8 : 7;
                 dlgSerialPort.cbDataBits.Enabled = false;
                 dlgModem.dlgSerialPort.DataBits = dlgSerialPort.DataBits;
                 dlgModem.dlgSerialPort.cbDataBits.Enabled = false;
@@ -356,10 +356,10 @@ namespace AutoPoll
 
             base.OnChangeAction(sender, e);
 
-            // Format, right digits and dual sensor apply only to a Direct-protocol download.
+            // Format, right digits and dual sensor apply only to an SCP download.
             // Content applies to any download.
-            bool isDownload = cbAction.SelectedIndex == (int)EActions.Download;
-            bool notModbus = cbProtocol.SelectedIndex == (int)Garvevex.SDR.EProtocols.Direct;
+            bool isDownload = cbAction.SelectedIndex == (int)EDeviceActions.DownloadLog;
+            bool notModbus = cbProtocol.SelectedIndex == (int)Garvevex.SDR.EProtocols.SCP;
 
             // Update controls
             cbDownloadFormat.Enabled = isDownload && notModbus;
@@ -404,9 +404,9 @@ namespace AutoPoll
             sdrTask.portIP.RedirPassword = dlgRedirector.Password;
             sdrTask.portIP.RedirStationName = dlgRedirector.StationName;
 
-            // Any connection other than DirectIP, including serial and modem, sets UseRedirector
+            // Any connection other than TCPIP, including serial and modem, sets UseRedirector
             // to true and takes the redirector's timeout.
-            if (cbConnection.SelectedIndex == (int)EConnections.DirectIP)
+            if (cbConnection.SelectedIndex == (int)EConnections.TCPIP)
             {
                 sdrTask.portIP.Timeout = dlgSerialPortIP.Timeout;
                 sdrTask.portIP.UseRedirector = false;

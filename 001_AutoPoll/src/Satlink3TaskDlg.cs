@@ -79,7 +79,7 @@ namespace AutoPoll
             // Capture action; the capture button also needs the Hydromet Cloud box checked.
             checkHydrometCloud.Enabled = false;
             btnCapture.Enabled = false;
-            if (cbConnection.SelectedIndex == ((int)EConnectionTypes.TCPIP))
+            if (cbConnection.SelectedIndex == ((int)EConnections.TCPIP))
             {
                 if (cbAction.Text == EDeviceActions.Capture.ToString())
                 {
@@ -143,7 +143,7 @@ namespace AutoPoll
 
             // Leaving TCPIP clears the Hydromet Cloud choice so it cannot be saved for a
             // connection where it is never offered.
-            if (cbConnection.SelectedIndex != ((int)EConnectionTypes.TCPIP))
+            if (cbConnection.SelectedIndex != ((int)EConnections.TCPIP))
                 checkHydrometCloud.Checked = false;
 
             OnChangeHydrometCloud(sender, e);

@@ -18,9 +18,9 @@ namespace AutoPoll
 		public SatlinkTask(ScheduleEntry schedEntry)
 			: base(schedEntry)
 		{
-			// New tasks default to SDI-12, with separate date and time columns and "setup.txt" for
+			// New tasks default to SCP, with separate date and time columns and "setup.txt" for
 			// setup transfers.
-			protocol = EProtocols.Sdi12;
+			protocol = EProtocols.SCP;
 			separateDateTime = true;
 
             localFile = "setup.txt";
@@ -91,7 +91,7 @@ namespace AutoPoll
 				logDownload.FileName = DownloadOutputFile + ".bin";
 				// Every download type except WholeLog is fetched by time range, with the bounds
 				// taken from the scheduled time below.
-				logDownload.Span = dlType == EDownloadTypes.WholeLog ? EDownloadSpans.WholeLog : EDownloadSpans.Time;
+				logDownload.Span = dlType == EDownloadTypes.WholeLog ? EDownloadSpans.WholeLog : EDownloadSpans.StartTimeToEndTime;
 				logDownload.StartTime = GetStartTime (dtScheduled);
 				logDownload.EndTime = GetEndTime (dtScheduled);
                 logDownload.LoginRequired = RequiresLogin;

@@ -163,14 +163,14 @@ namespace AutoPoll
         protected void OnBtnConnection(object sender, EventArgs e)
         {
             switch (cbConnection.SelectedIndex)
-            {   // this must match the order of Enum EConnectionTypes
-                case (int)EConnectionTypes.Serial:
+            {   // this must match the order of Enum EConnections
+                case (int)EConnections.Direct:
                     dlgSerialPort.ShowDialog();
                     break;
-                case (int)EConnectionTypes.Modem:
+                case (int)EConnections.Modem:
                     dlgModem.ShowDialog();
                     break;
-                case (int)EConnectionTypes.Redirector:
+                case (int)EConnections.Redirector:
                     if (dlgRedirector.ShowDialog() == DialogResult.OK)
                     {   // user pressed okay
                         // Redirector and TCPIP choices are also stored in the registry as
@@ -181,7 +181,7 @@ namespace AutoPoll
 
                     }
                     break;
-                case (int)EConnectionTypes.TCPIP:
+                case (int)EConnections.TCPIP:
                     if (dlgSerialPortIP.ShowDialog() == DialogResult.OK)
                     {
                         APRegistry.IPAddress = dlgSerialPortIP.IPAddress;
@@ -206,10 +206,10 @@ namespace AutoPoll
 
         protected void UpdateConnectionDialogs()
         {
-            // For the Direct protocol the serial line settings are forced from library defaults
+            // For the SCP protocol the serial line settings are forced from library defaults
             // and locked against editing; other protocols leave them untouched, including any
             // earlier lock.
-            if (cbProtocol.SelectedIndex == (int)EProtocols.Direct)
+            if (cbProtocol.SelectedIndex == (int)EProtocols.SCP)
             {
                 Garvevex.SCP.SatlinkDirectSettings a = new Garvevex.SCP.SatlinkDirectSettings();
                 Garvevex.SCP.SatlinkModemSettings b = new Garvevex.SCP.SatlinkModemSettings();
@@ -284,7 +284,7 @@ namespace AutoPoll
             SatlinkTask.portIP.RedirStationName = dlgRedirector.StationName;
             // Any connection other than TCPIP marks the IP port as redirected and takes the
             // redirector timeout, so a serial or modem task also gets UseRedirector set to true.
-            if ((int)EConnectionTypes.TCPIP == cbConnection.SelectedIndex)
+            if ((int)EConnections.TCPIP == cbConnection.SelectedIndex)
             {
                 SatlinkTask.portIP.Timeout = dlgSerialPortIP.Timeout;
                 SatlinkTask.portIP.UseRedirector = false;

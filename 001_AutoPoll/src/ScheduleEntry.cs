@@ -5,9 +5,6 @@ using System.Net.Sockets;
 using System.IO.Ports;
 using System.Threading;
 using System.Runtime.Serialization;
-using Dalriren.Sdr;
-using Dalriren.Sdf;
-using Monitor;
 namespace AutoPoll
 {
 	// This class holds a schedule entry and an associated task.
@@ -186,8 +183,8 @@ namespace AutoPoll
 
 					// Read once, so scheduling, retries and broadcast agree for this pass.
 					bool bContinuous = IsContinuous;
-					// Compute next execution date and time
-					DateTime dtScheduled = bContinuous ? DateTime.Now.AddSeconds( 1 ) : NextScheduledTime( DateTime.Now, tsInterval, tsTime );
+					// Compute next execution date and time, after the last one, since the wait can end a moment early
+					DateTime dtScheduled = bContinuous ? DateTime.Now.AddSeconds( 1 ) : NextScheduledTime( DateTime.Now > dtLast ? DateTime.Now : dtLast, tsInterval, tsTime );
 					
 					// Compute timeout - this is the amount of time until next scheduled execution is reached
 					TimeSpan tsWaitTimeout = enabled ? dtScheduled - DateTime.Now : new TimeSpan( 0, 0, 0, 0, -1 );
@@ -224,7 +221,7 @@ namespace AutoPoll
 								if( ++tryno >= Retries + 1 || !task.Error || stopSignal.WaitOne( 0, false ) || bContinuous )
 									break;
 							}
-							task.Stats.AddAttempt( !Error, tryno > 0, task.LastData.Length );
+							task.Stats.AddAttempt( !Error, tryno > 1, task.LastData.Length );
 						}
 					}
 					else if( signalResult == 0 ) // Got executeNow signal

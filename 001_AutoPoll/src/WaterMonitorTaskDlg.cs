@@ -2,10 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO.Ports;
-using Dalriren.Sdr;
-using Dalriren.Sdf;
-using Dalriren.Monitor.SmartLog;
-using Monitor;
 namespace AutoPoll
 {
 	public class WaterMonitorTaskDlg : SDRTaskDlg

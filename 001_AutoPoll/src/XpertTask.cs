@@ -4,12 +4,10 @@ using System.Diagnostics;
 using System.Threading;
 using System.Runtime.Serialization;
 using System.Net.Sockets;
-using System.Windows.Forms;
-using Garvevex;
 using Garvevex.Modbus;
 using Garvevex.SerialComm;
 using Garvevex.Xpert;
-using Garvevex.Monitor;
+using EProtocols = Garvevex.Xpert.EProtocols;
 
 namespace AutoPoll
 {
@@ -84,8 +82,8 @@ namespace AutoPoll
             get
             {
                 // An empty string means no context menu entry. The entry shows only for an enabled
-                // device-actions task over TCP/IP that uses the cloud protocol.
-                if (Action == EActions.DeviceActions && Connection == EConnections.TCPIP && UseHydrometCloudProtocol && sched.Enabled)
+                // Capture task over TCP/IP that uses the cloud protocol.
+                if (Action == (int)EDeviceActions.Capture && Connection == EConnections.TCPIP && UseHydrometCloudProtocol && sched.Enabled)
                     return "Send Command...";
                 else return "";
             }
@@ -121,7 +119,7 @@ namespace AutoPoll
             // failing silently, and the same holds for SyncTime, GetSetup and SendSetup.
             if (protocol == EProtocols.Modbus)
                 DownloadLogUsingModbus(dtScheduled);
-            else if (protocol == EProtocols.Command)
+            else if (protocol == EProtocols.CommandLine)
                 DownloadLogUsingCommandLine(dtScheduled);
             else throw new NotImplementedException("Xpert does not support the " + protocol.ToString() + " protocol");
         }
@@ -292,7 +290,7 @@ namespace AutoPoll
         {
             if (protocol == EProtocols.Modbus)
                 SyncTimeUsingModbus(dtScheduled);
-            else if (protocol == EProtocols.Command)
+            else if (protocol == EProtocols.CommandLine)
                 SyncTimeUsingCommandLine(dtScheduled);
             else throw new NotImplementedException("Xpert does not support time sync using " + protocol.ToString() + " protocol");
         }
@@ -441,7 +439,7 @@ namespace AutoPoll
         {
             if (protocol == EProtocols.Modbus)
                 GetSetupUsingModbus();
-            else if (protocol == EProtocols.Command)
+            else if (protocol == EProtocols.CommandLine)
                 GetSetupUsingCommandLine();
             else throw new NotImplementedException("Xpert does not support setup get using " + protocol.ToString() + " protocol");
         }
@@ -599,7 +597,7 @@ namespace AutoPoll
         {
             if (protocol == EProtocols.Modbus)
                 SendSetupUsingModbus();
-            else if (protocol == EProtocols.Command)
+            else if (protocol == EProtocols.CommandLine)
                 SendSetupUsingCommandLine();
             else throw new NotImplementedException("Xpert does not support setup send using " + protocol.ToString() + " protocol");
         }
@@ -793,7 +791,7 @@ namespace AutoPoll
         {
             // Defaults for a new task: command protocol, 2048-byte Modbus packets, and the same
             // setup file name locally and on the device.
-            protocol = EProtocols.Command;
+            protocol = EProtocols.CommandLine;
             logFile = "ssp.log";
             dataBytesPerPacket = 2048;
             localFile = "Xpert.ssf";

@@ -37,7 +37,7 @@ namespace Garvevex.SDR
 
         public int FileSize
         {
-            get { return port.TotalYModemPackets; }
+            get { return port.TotalYModemBytes; }
         }
 
         public override int CurrentPacket
@@ -82,6 +82,11 @@ namespace Garvevex.SDR
                     fileinfo.AddData(bytes);
                     fileinfo.AddData(bytes);
                     fileinfo.AddBool(true);
+                    break;
+                case EDownloadSpans.WholeLog:
+                    fileinfo.AddData(bytes);
+                    fileinfo.AddData(bytes);
+                    fileinfo.AddBool(false);
                     break;
                 case EDownloadSpans.StartTimeToEndTime:
                     fileinfo.AddTime(StartTime);

@@ -67,6 +67,11 @@ namespace Garvevex.Xpert
                     }
                 }
             }
+            else
+            {
+                error = true;
+                status = "Error starting ymodem transfer";
+            }
         }
     }
 }

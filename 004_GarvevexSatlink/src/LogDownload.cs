@@ -53,7 +53,7 @@ namespace Garvevex.Satlink
 		{ 
 			get
 			{
-				return port.TotalYModemPackets;
+				return port.TotalYModemBytes;
 			}
 		}
 

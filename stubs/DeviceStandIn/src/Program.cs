@@ -16,6 +16,8 @@ namespace DeviceStandIn
         /// </summary>
         public static int Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "station")
+                return Station.RunFromArgs(args);
             if (args.Length < 2)
             {
                 Console.WriteLine("usage: DeviceStandIn DATAFOLDER FRONT:PORT[:PASSWORD] ...");
@@ -74,6 +76,7 @@ namespace DeviceStandIn
         {
             var l = new Listener(device, front, port);
             l.listener.Start();
+            lock (serving) serving[front] = l;
             new Thread(l.AcceptLoop) { IsBackground = true }.Start();
             return l;
         }
@@ -81,6 +84,25 @@ namespace DeviceStandIn
         public void Stop()
         {
             listener.Stop();
+            lock (serving) if (serving.ContainsKey(front) && serving[front] == this) serving.Remove(front);
+        }
+
+        /// <summary>
+        /// Started fronts by name (the last started wins), so the redirector front can hand a
+        /// connection to the station it names.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<string, Listener> serving = new System.Collections.Generic.Dictionary<string, Listener>();
+
+        public static bool IsServing(string front)
+        {
+            lock (serving) return serving.ContainsKey(front);
+        }
+
+        public static void Forward(string front, TcpClient client)
+        {
+            Listener l;
+            lock (serving) l = serving[front];
+            l.Serve(client);
         }
 
         private void AcceptLoop()
@@ -110,6 +132,11 @@ namespace DeviceStandIn
                     switch (front)
                     {
                         // Each front adds its case here: case "xpert": new XpertConsole(device, stream).Run(); break;
+                        case "xpert": case "alpha": case "radar": case "bubbler": case "satlink3": new XpertConsole(device, client).Run(); break;
+                        case "redirector": new Redirector(device, client).Run(); break;
+                        case "modbus-xpert": case "modbus-alpha": case "modbus-sdr": new ModbusFront(device, stream).Run(); break;
+                        case "satlink": new SatlinkFront(device, client).Run(); break;
+                        case "sdr": case "watermonitor": case "ditchmaster": new SdrFront(device, client).Run(); break;
                         default:
                             device.Print("unknown front " + front);
                             break;

@@ -1,0 +1,203 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using AutoPoll;
+using Garvevex.SerialComm;
+using Xunit;
+
+namespace AutoPoll.Tests
+{
+    /// <summary>
+    /// The main window's own paths: new entry, run now, save/open, broadcast, event log.
+    /// </summary>
+    public class MainFormTests : IDisposable
+    {
+        private readonly string dir;
+        private readonly MainForm form;
+
+        public MainFormTests()
+        {
+            dir = Path.Combine(Path.GetTempPath(), "apmain" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            form = new MainForm();
+        }
+
+        public void Dispose()
+        {
+            form.Shutdown();
+            form.Dispose();
+        }
+
+        /// <summary>
+        /// An Xpert download entry made by MainForm, pointed at 127.0.0.1:port.
+        /// </summary>
+        private ScheduleEntry XpertEntry(string name, int port, EDeviceActions action)
+        {
+            ScheduleEntry sched = MainForm.CreateEntry(EDeviceTypes.Xpert);
+            sched.Name = name;
+            XpertTask task = (XpertTask)sched.Task;
+            task.Connection = EConnections.TCPIP;
+            task.Action = (int)action;
+            task.DownloadType = EDownloadTypes.WholeLog;
+            task.DownloadOutputFile = Path.Combine(dir, name + ".csv");
+            SerialPortIP ip = (SerialPortIP)typeof(DeviceTask).GetField("portIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
+            ip.IPAddress = "127.0.0.1";
+            ip.IPPort = port;
+            return sched;
+        }
+
+        private static void WaitRun(ScheduleEntry sched)
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while ((sched.LastTime == "None" || sched.Task.IsExecuting) && DateTime.Now < end)
+                Thread.Sleep(100);
+            Thread.Sleep(300);
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static byte[] ReadExactly(NetworkStream s, int n)
+        {
+            byte[] buf = new byte[n];
+            int got = 0;
+            while (got < n)
+            {
+                int r = s.Read(buf, got, n - got);
+                if (r == 0)
+                    break;
+                got += r;
+            }
+            Assert.Equal(n, got);
+            return buf;
+        }
+
+        [Fact]
+        public void NewEntryRunNow_DownloadsAndBroadcastsHeaderAndData()
+        {
+            File.WriteAllText(Path.Combine(dir, "log.csv"),
+                DateTime.Now.AddHours(-2).ToString("MM/dd/yyyy,HH:mm:ss") + ",Stage,1.25,ft,G\r\n" +
+                DateTime.Now.AddHours(-1).ToString("MM/dd/yyyy,HH:mm:ss") + ",Stage,1.50,ft,G\r\n");
+            var dev = new DeviceStandIn.Device("xpert", dir);
+            var listener = DeviceStandIn.Listener.Start(dev, "xpert", 0);
+            bool[] oldFlags = { APRegistry.EnableBroadcast, APRegistry.SuppressBroadcastHeader, APRegistry.UseTextBroadcastHeaders };
+            int oldPort = APRegistry.BroadcastIPPort;
+            try
+            {
+                APRegistry.EnableBroadcast = true;
+                APRegistry.SuppressBroadcastHeader = false;
+                APRegistry.UseTextBroadcastHeaders = false;
+                APRegistry.BroadcastIPPort = FreePort();
+                form.ApplyOptions();
+                using (var client = new TcpClient("127.0.0.1", APRegistry.BroadcastIPPort))
+                {
+                    client.ReceiveTimeout = 60000;
+                    Thread.Sleep(500); // the server's accept thread adds the client
+
+                    ContextEntry entry = form.AddEntry(XpertEntry("Station1", listener.Port, EDeviceActions.DownloadLog));
+                    Assert.True(entry.sched.IsRunning);
+                    form.RunNow(entry);
+                    WaitRun(entry.sched);
+                    form.RefreshList();
+
+                    Assert.False(entry.sched.Error, entry.sched.Status);
+                    Assert.Equal("Ok", entry.sched.Status);
+                    Assert.NotEqual("None", entry.sched.LastTime);
+                    Assert.Equal(1, entry.sched.Task.Stats.TotalSuccessful);
+                    Assert.Contains("1.50", File.ReadAllText(Path.Combine(dir, "Station1.csv")));
+
+                    NetworkStream s = client.GetStream();
+                    byte[] header = ReadExactly(s, 320);
+                    Assert.Equal("Station1", Encoding.ASCII.GetString(header, 0, 79).TrimEnd('\0'));
+                    Assert.Equal("Xpert", Encoding.ASCII.GetString(header, 79, 79).TrimEnd('\0'));
+                    Assert.Equal("DownloadLog", Encoding.ASCII.GetString(header, 158, 79).TrimEnd('\0'));
+                    Assert.Equal("", Encoding.ASCII.GetString(header, 237, 79).TrimEnd('\0'));
+                    int length = (header[316] << 24) | (header[317] << 16) | (header[318] << 8) | header[319];
+                    Assert.Equal(entry.sched.Task.LastData.Length, length);
+                    Assert.Contains("1.50", Encoding.ASCII.GetString(ReadExactly(s, length)));
+                }
+            }
+            finally
+            {
+                APRegistry.EnableBroadcast = oldFlags[0];
+                APRegistry.SuppressBroadcastHeader = oldFlags[1];
+                APRegistry.UseTextBroadcastHeaders = oldFlags[2];
+                APRegistry.BroadcastIPPort = oldPort;
+                form.ApplyOptions();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void SavedScheduleOpensWithSameEntriesStarted()
+        {
+            ScheduleEntry a = XpertEntry("Alpha site", 1, EDeviceActions.SyncTime);
+            a.Interval = new TimeSpan(1, 30, 0);
+            a.Enabled = true;
+            form.AddEntry(a);
+            form.AddEntry(MainForm.CreateEntry(EDeviceTypes.SDR));
+            form.AddEntry(MainForm.CreateEntry(EDeviceTypes.Alpha2));
+            string path = Path.Combine(dir, "setup.pol");
+            form.SaveSchedule(path);
+            Assert.Equal(path, APRegistry.LastSetupFile);
+
+            using (MainForm other = new MainForm())
+            {
+                other.OpenSchedule(path);
+                try
+                {
+                    Assert.Equal(3, other.Entries.Count);
+                    ScheduleEntry a2 = ((ContextEntry)other.Entries[0]).sched;
+                    Assert.Equal("Alpha site", a2.Name);
+                    Assert.True(a2.Enabled);
+                    Assert.Equal(new TimeSpan(1, 30, 0), a2.Interval);
+                    Assert.Equal("SyncTime", a2.Task.ActionID);
+                    Assert.Same(a2, a2.Task.Schedule);
+                    Assert.IsType<SDRTask>(((ContextEntry)other.Entries[1]).sched.Task);
+                    Assert.Equal(EDeviceTypes.Alpha2, ((DeviceTask)((ContextEntry)other.Entries[2]).sched.Task).DeviceType);
+                    foreach (ContextEntry c in other.Entries)
+                        Assert.True(c.sched.IsRunning);
+                }
+                finally
+                {
+                    other.Shutdown();
+                }
+            }
+        }
+
+        [Fact]
+        public void EventLogFileGetsTraceLines()
+        {
+            string oldFile = APRegistry.DefaultEventLogFile;
+            string log = Path.Combine(dir, "events.txt");
+            try
+            {
+                APRegistry.DefaultEventLogFile = log;
+                Assert.True(form.StartEventLog(false));
+                ContextEntry entry = form.AddEntry(new ScheduleEntry());
+                form.RunNow(entry);
+                WaitRun(entry.sched);
+                form.StopEventLog();
+            }
+            finally
+            {
+                APRegistry.DefaultEventLogFile = oldFile;
+            }
+            string text = File.ReadAllText(log);
+            Assert.Contains(" - Started event logging.", text);
+            Assert.Contains(" - Signaling Station to RunNow.", text);
+            Assert.Contains(" - Stopping event logging.", text);
+        }
+    }
+}

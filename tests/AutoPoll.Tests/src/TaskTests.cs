@@ -1,0 +1,210 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Threading;
+using DeviceStandIn;
+using Xunit;
+
+namespace AutoPoll.Tests
+{
+    /// <summary>
+    /// Command-line device tasks in Run Now entries against the stand-in's consoles: an Xpert and
+    /// an Alpha logger download, sync, get and send setup; the monitor family downloads with its
+    /// content and layout choices.
+    /// </summary>
+    public class TaskTests : IDisposable
+    {
+        private readonly string dir;
+
+        public TaskTests()
+        {
+            dir = Path.Combine(Path.GetTempPath(), "TaskTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        private static string Stamp(DateTime t)
+        {
+            return t.ToString("MM/dd/yyyy,HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        private static string Row(DateTime t, string label, string value)
+        {
+            return Stamp(t) + "," + label + "," + value + ",ft,G";
+        }
+
+        /// <summary>
+        /// A task made as the program makes one, over TCP/IP to the stand-in's port (the default a
+        /// new task takes from the Options).
+        /// </summary>
+        private static T NewTask<T>(ScheduleEntry entry, int port, Func<ScheduleEntry, T> make) where T : DeviceTask
+        {
+            string oldAddress = APRegistry.IPAddress;
+            int oldPort = APRegistry.IPPort;
+            T task;
+            try
+            {
+                APRegistry.IPAddress = "127.0.0.1";
+                APRegistry.IPPort = port;
+                task = make(entry);
+            }
+            finally
+            {
+                APRegistry.IPAddress = oldAddress;
+                APRegistry.IPPort = oldPort;
+            }
+            entry.Task = task;
+            entry.Name = "Station";
+            task.Connection = EConnections.TCPIP;
+            return task;
+        }
+
+        /// <summary>
+        /// Runs the task's action through the entry's Run Now and waits for it to be counted.
+        /// </summary>
+        private static void RunNow(ScheduleEntry entry, int action)
+        {
+            ((DeviceTask)entry.Task).Action = action;
+            int attempts = entry.Task.Stats.TotalAttempts;
+            entry.ExecuteNow();
+            DateTime end = DateTime.Now.AddSeconds(30);
+            while (entry.Task.Stats.TotalAttempts == attempts && DateTime.Now < end)
+                Thread.Sleep(20);
+            Assert.False(entry.Error, entry.Status);
+            Assert.Equal(attempts + 1, entry.Task.Stats.TotalSuccessful);
+        }
+
+        [Theory]
+        [InlineData("xpert")]
+        [InlineData("alpha")]
+        public void XpertConsoleJobsRun(string front)
+        {
+            var device = new Device(front, Path.Combine(dir, front));
+            device.Password = "secret";
+            DateTime now = DateTime.Now;
+            string inSpan = Row(now.AddMinutes(-30), "Stage", "1.5") + "\r\n" + Row(now.AddMinutes(-10), "Stage", "1.75") + "\r\n";
+            File.WriteAllText(device.PathOf("log.csv"), Row(now.AddHours(-3), "Stage", "1.25") + "\r\n" + inSpan);
+            Listener listener = Listener.Start(device, front, 0);
+            var entry = new ScheduleEntry();
+            XpertTask task = front == "xpert"
+                ? NewTask(entry, listener.Port, s => new XpertTask(s))
+                : NewTask<XpertTask>(entry, listener.Port, s => new AlphaTask(s, EDeviceTypes.Alpha1));
+            task.RequiresLogin = true;
+            task.Password = "secret";
+            task.DownloadOutputFile = Path.Combine(dir, front + ".csv");
+            task.LocalTimeOffset = 120;
+            string setupName = task.RemoteFile;
+            File.WriteAllText(device.PathOf(setupName), "device setup\r\n");
+            entry.Start();
+            try
+            {
+                // The station's clock is set to local time plus the offset.
+                RunNow(entry, (int)EDeviceActions.SyncTime);
+                Assert.InRange(device.Now, DateTime.Now.AddHours(2).AddSeconds(-5), DateTime.Now.AddHours(2).AddSeconds(5));
+
+                // Since last, first run: the one-hour limit span back from the station's time.
+                task.LocalTimeOffset = 0;
+                device.SetClock(DateTime.Now);
+                RunNow(entry, (int)EDeviceActions.DownloadLog);
+                Assert.Equal(inSpan, File.ReadAllText(task.DownloadOutputFile));
+                Assert.Equal(inSpan, Encoding.ASCII.GetString(task.LastData));
+
+                task.LocalFile = Path.Combine(dir, setupName);
+                RunNow(entry, (int)EDeviceActions.GetSetup);
+                Assert.Equal("device setup\r\n", File.ReadAllText(task.LocalFile));
+
+                File.WriteAllText(task.LocalFile, "new setup\r\n");
+                RunNow(entry, (int)EDeviceActions.SendSetup);
+                Assert.Equal("new setup\r\n", File.ReadAllText(device.PathOf(setupName)));
+                Assert.False(device.Recording);
+                Assert.Equal(1, device.Reboots);
+            }
+            finally
+            {
+                entry.Stop();
+                listener.Stop();
+            }
+        }
+
+        private ScheduleEntry MonitorEntry(string front, Func<ScheduleEntry, MonitorTask> make, DateTime now, out Listener listener, out Device device)
+        {
+            device = new Device(front, Path.Combine(dir, front));
+            File.WriteAllText(device.PathOf("log.csv"),
+                Row(now.AddMinutes(-30), "M1", "1.5") + "\r\n" + Row(now.AddMinutes(-30), "M2", "12.1") + "\r\n" +
+                Row(now.AddMinutes(-20), "Power On", "0") + "\r\n" +
+                Row(now.AddMinutes(-10), "M1", "1.75") + "\r\n" + Row(now.AddMinutes(-10), "M2", "12") + "\r\n");
+            listener = Listener.Start(device, front, 0);
+            var entry = new ScheduleEntry();
+            MonitorTask task = NewTask(entry, listener.Port, make);
+            task.DownloadOutputFile = Path.Combine(dir, front + ".csv");
+            task.IncludeHeader = true;
+            return entry;
+        }
+
+        [Fact]
+        public void RadarDownloadKeepsMeasurementsOnly()
+        {
+            DateTime now = DateTime.Now;
+            Listener listener;
+            Device device;
+            Type radar = typeof(MonitorTask).Assembly.GetType("AutoPoll.RadarTask");
+            ScheduleEntry entry = MonitorEntry("radar", s => (MonitorTask)Activator.CreateInstance(radar, s), now, out listener, out device);
+            var task = (MonitorTask)entry.Task;
+            task.Content = 1;
+            entry.Start();
+            try
+            {
+                RunNow(entry, (int)EMonitorActions.DownloadLog);
+            }
+            finally
+            {
+                entry.Stop();
+                listener.Stop();
+            }
+            Assert.Equal("Date,Time,Label,Value,Units,Quality\r\n" +
+                Row(now.AddMinutes(-30), "M1", "1.5") + "\r\n" + Row(now.AddMinutes(-30), "M2", "12.1") + "\r\n" +
+                Row(now.AddMinutes(-10), "M1", "1.75") + "\r\n" + Row(now.AddMinutes(-10), "M2", "12") + "\r\n",
+                File.ReadAllText(task.DownloadOutputFile));
+            Assert.Equal("Radar", task.TypeID);
+        }
+
+        [Fact]
+        public void Satlink3GroupFormatDownloadAppendsOneRowPerTime()
+        {
+            DateTime now = DateTime.Now;
+            Listener listener;
+            Device device;
+            ScheduleEntry entry = MonitorEntry("satlink3", s => new Satlink3Task(s), now, out listener, out device);
+            var task = (MonitorTask)entry.Task;
+            task.Content = 2;
+            task.GroupFormat = true;
+            string header = "Date,Time";
+            for (int i = 1; i <= 32; i++)
+                header += ",M" + i;
+            string empty = new string(',', 31);
+            entry.Start();
+            try
+            {
+                RunNow(entry, (int)EMonitorActions.DownloadLog);
+                Assert.Equal(header + "\r\n" + Stamp(now.AddMinutes(-30)) + ",1.5" + empty + "\r\n" +
+                    Stamp(now.AddMinutes(-10)) + ",1.75" + empty + "\r\n",
+                    File.ReadAllText(task.DownloadOutputFile));
+
+                // The next run starts after the last row and adds no second header.
+                File.AppendAllText(device.PathOf("log.csv"), Row(now.AddMinutes(-5), "M1", "2") + "\r\n");
+                RunNow(entry, (int)EMonitorActions.DownloadLog);
+                Assert.Equal(Stamp(now.AddMinutes(-5)) + ",2" + empty + "\r\n", Encoding.ASCII.GetString(task.LastData));
+            }
+            finally
+            {
+                entry.Stop();
+                listener.Stop();
+            }
+        }
+    }
+}
