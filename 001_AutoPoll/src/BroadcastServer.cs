@@ -177,7 +177,7 @@ namespace AutoPoll
                         catch (Exception)
                         {
                             // Close/remove client on exception
-                            Trace.WriteLine("Disconnecting from broadcast client " + c.Client.RemoteEndPoint.ToString());
+                            Trace.WriteLine("Disconnecting from broadcast client " + c.Client.RemoteEndPoint);
                             // Any write failure drops the client for good; it has to reconnect to
                             // get more data.
                             c.Close();

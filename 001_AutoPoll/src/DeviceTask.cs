@@ -636,10 +636,10 @@ namespace AutoPoll
             // Listens on all local interfaces. The configured address is used only to filter which
             // peers are accepted.
             captureListener = new TcpListener(IPAddress.Any, portIP.IPPort);
-            captureListener.Start();
 
             try
             {
+                captureListener.Start();
                 while (!IsCanceled)
                 {
                     System.Diagnostics.Trace.WriteLine(Name + ": Waiting for connection on which to capture.");
@@ -672,9 +672,10 @@ namespace AutoPoll
                     }   // if (captureClient != null)
                 }
             }
-            catch (SocketException)
+            catch (SocketException ex)
             {
                 System.Diagnostics.Trace.WriteLine(Name + ": Capture server thread stopping.");
+                if (!IsCanceled) { error = true; status = ex.Message; }
             }
             catch (Exception)
             {
@@ -683,7 +684,7 @@ namespace AutoPoll
             {
                 // Setting the signal in every case releases MonitorForStopThread when capture ends
                 // without a Stop.
-                captureListener.Stop();
+                captureListener?.Stop();
                 captureListener = null;
                 cancelSignal.Set();
             }
@@ -742,13 +743,13 @@ namespace AutoPoll
         /// </summary>
         protected void MonitorForStopThread()
         {
-            if (connection == EConnections.TCPIP)
+            if (connection != EConnections.Direct && connection != EConnections.Modem)
             {
                 // Wait until the main thread calls Stop()
                 cancelSignal.WaitOne();
                 System.Diagnostics.Trace.WriteLine(Name + ": stopping TCPIP capture thread.");
                 // Then call this method in the thread that is running capture so it aborts the capture task
-                if (connection == EConnections.TCPIP)
+                if (connection != EConnections.Direct && connection != EConnections.Modem)
                     portIP.InterruptRead(true);
                 // From a thread that's not the capture thread, stop the listener, which would otherwise
                 // keep it waiting for a connection AcceptTcpClient().

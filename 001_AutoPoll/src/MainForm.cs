@@ -299,12 +299,19 @@ namespace AutoPoll
         public void Shutdown()
         {
             timer.Stop();
-            StopEntries(contextList.ToArray());
+            RemoveAll();
+            BroadcastServer.Stop();
+            EventLog.Stop();
+        }
+
+        private void RemoveAll()
+        {
             foreach (ContextEntry c in contextList.ToArray())
                 if (c.form != null)
                     c.form.Close();
-            BroadcastServer.Stop();
-            EventLog.Stop();
+            StopEntries(contextList.ToArray());
+            contextList.Clear();
+            RefreshList();
         }
 
         #endregion
@@ -377,9 +384,10 @@ namespace AutoPoll
             {
                 c.form = new CommandWindow(c.sched.Name, task.ST0);
                 c.form.FormClosed += delegate { c.form = null; };
+                c.form.Show(this);
             }
-            c.form.Show(this);
-            c.form.Activate();
+            else
+                c.form.Activate();
             return c.form;
         }
 
@@ -465,9 +473,7 @@ namespace AutoPoll
             ArrayList scheds;
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 scheds = (ArrayList)new BinaryFormatter().Deserialize(fs);
-            ContextEntry[] old = (ContextEntry[])contextList.ToArray(typeof(ContextEntry));
-            foreach (ContextEntry c in old)
-                DeleteEntry(c);
+            RemoveAll();
             foreach (ScheduleEntry s in scheds)
                 AddEntry(s);
             setupFile = path;

@@ -7,8 +7,8 @@ namespace AutoPoll
     /// <summary>
     /// Base of the task dialogs: the schedule group (enabled, name, time, interval, retry delay,
     /// retries) and OK/Cancel. OK writes the schedule values into the entry; derived dialogs
-    /// override OnOk to write their task. Times are shown as times of day, so intervals stay
-    /// under 24 hours.
+    /// override OnOk to write their task. Time and interval are shown as times of day; an
+    /// interval of 00:00:00 (or a whole day, which shows so) means 24 hours.
     /// </summary>
     public class TaskDlg : Form
     {
@@ -161,7 +161,8 @@ namespace AutoPoll
             sched.Enabled = checkEnabled.Checked;
             sched.Name = textName.Text;
             sched.Time = dtpTime.Value.TimeOfDay;
-            sched.Interval = dtpInterval.Value.TimeOfDay;
+            TimeSpan interval = dtpInterval.Value.TimeOfDay;
+            sched.Interval = interval > TimeSpan.Zero ? interval : TimeSpan.FromDays(1);
             int value;
             if (Int32.TryParse(textRetries.Text, out value) && value >= 0)
                 sched.Retries = value;

@@ -120,7 +120,7 @@ namespace Garvevex.SerialComm
             var text = new StringBuilder();
             var buf = new byte[256];
             Stopwatch clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < ms)
+            while (clock.ElapsedMilliseconds < ms && IsOpen)
             {
                 int n = ReadAvailable(buf, 0, buf.Length, (int)(ms - clock.ElapsedMilliseconds));
                 if (n <= 0)

@@ -36,7 +36,7 @@ namespace DeviceStandIn
                 return;
             if (user != device.UserName || password != device.Password)
             {
-                device.Print("redirector login " + user + " refused");
+                device.Print("login " + user + " refused");
                 Answer("ERROR login incorrect");
                 return;
             }
@@ -46,11 +46,11 @@ namespace DeviceStandIn
                 return;
             if (!Listener.IsServing(station))
             {
-                device.Print("redirector: no station " + station);
+                device.Print("no station " + station);
                 Answer("ERROR no such station");
                 return;
             }
-            device.Print("redirector: " + user + " joined to " + station);
+            device.Print(user + " joined to " + station);
             Answer("OK");
             Listener.Forward(station, client);
         }

@@ -105,9 +105,18 @@ namespace DeviceStandIn
 
         // Answers with the baud of the transfer (the one asked for; 9600 when none) and sends the
         // span's entries by YModem. Open ends are the start or end of the log; since-last starts
-        // after the last entry a real download sent.
+        // after the last entry a real download sent. A request that is not the designed 20 bytes
+        // gets an empty reply and no transfer.
         private void SendLog(Packet request)
         {
+            Packet reply = new Packet(request.Opcode);
+            reply.IsReply = true;
+            if (request.GetData().Length != 20)
+            {
+                port.Write(reply.ToFrame());
+                device.Print("log download refused: request of " + request.GetData().Length + " bytes, not 20");
+                return;
+            }
             DateTime from = DateTime.MinValue;
             DateTime to = DateTime.MaxValue;
             DateTime t;
@@ -142,8 +151,6 @@ namespace DeviceStandIn
                 }
             }
 
-            Packet reply = new Packet(request.Opcode);
-            reply.IsReply = true;
             reply.AddINT32(baud == 0 ? (int)BaudRates.BPS9600 : baud);
             port.Write(reply.ToFrame());
             bool sent = new YModem(port).SendFile(binFile);

@@ -177,10 +177,10 @@ namespace DeviceStandIn
             Send("(press ESC to abort)\r\n");
             var ymodem = new YModem(port);
             bool ok = ymodem.SendFile(file);
+            Send(Prompt);
             if (!ok)
                 device.Print("GET send failed: " + ymodem.GetYModemError(ymodem.GetYModemErrorCode()));
             Directory.Delete(dir, true);
-            Send(Prompt);
         }
 
         private void SendFile(string name)
@@ -195,8 +195,8 @@ namespace DeviceStandIn
             Send("Ready to send\r\n");
             var ymodem = new YModem(port);
             bool ok = ymodem.SendFile(path);
-            device.Print("YMODEM send " + Path.GetFileName(path) + (ok ? ": sent" : ": " + ymodem.GetYModemError(ymodem.GetYModemErrorCode())));
             Send(Prompt);
+            device.Print("YMODEM send " + Path.GetFileName(path) + (ok ? ": sent" : ": " + ymodem.GetYModemError(ymodem.GetYModemErrorCode())));
         }
 
         private void ReceiveFile()
@@ -205,6 +205,7 @@ namespace DeviceStandIn
             string temp = Path.Combine(device.Folder, "ymodem-" + Guid.NewGuid().ToString("N") + ".part");
             var ymodem = new YModem(port);
             bool ok = ymodem.ReceiveFile(temp);
+            Send(Prompt);
             if (ok && ymodem.FileName.Length > 0)
             {
                 string path = device.PathOf(ymodem.FileName);
@@ -218,7 +219,6 @@ namespace DeviceStandIn
                 File.Delete(temp);
                 device.Print("YMODEM receive failed: " + ymodem.GetYModemError(ymodem.GetYModemErrorCode()));
             }
-            Send(Prompt);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace AutoPoll.Tests
 
         public CaptureTests()
         {
-            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener()); // DEBUG
+            System.Diagnostics.Trace.Listeners.Clear(); System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener()); // DEBUG
             dir = Path.Combine(Path.GetTempPath(), "CaptureTests-" + Guid.NewGuid().ToString("N"));
             device = new Device("station", Path.Combine(dir, "station"));
             File.WriteAllText(device.PathOf("log.csv"), "01/02/2026,10:00:00,Stage,1.20,ft,G\r\n" + LastLine + "\r\n");
@@ -105,13 +105,21 @@ namespace AutoPoll.Tests
             return Encoding.ASCII.GetBytes(s);
         }
 
+        private static void WaitForStatus(Task task, string status)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (!(task.IsExecuting && task.Status == status) && DateTime.Now < end)
+                Thread.Sleep(20);
+            Thread.Sleep(200);
+        }
+
         private void StopAndWait(ScheduleEntry entry)
         {
             entry.Stop();
             DateTime end = DateTime.Now.AddSeconds(10);
             while (entry.IsRunning && DateTime.Now < end)
                 Thread.Sleep(50);
-            bool stopped = !entry.IsRunning; Console.WriteLine("DEBUG stopped=" + stopped + " exec=" + entry.Task.IsExecuting + " status=" + entry.Task.Status);
+            bool stopped = !entry.IsRunning;
             if (!stopped)
             {
                 // Release a capture stuck in accept so no thread outlives the test.
@@ -134,12 +142,52 @@ namespace AutoPoll.Tests
                 Send(Station.Raw(Ascii("A,1\r\nB,2\r\n"), true), true);
                 Send(Station.Raw(Ascii("C,3\r\n"), false), true);
                 Assert.Equal("A,1\r\nB,2\r\nC,3\r\n", File.ReadAllText(PathOf("selftimed.txt")));
+                // Stop while the capture waits in accept for the next station.
+                WaitForStatus(entry.Task, "Waiting for connection...");
             }
             finally
             {
                 StopAndWait(entry);
             }
             Assert.False(entry.Task.Error, entry.Task.Status);
+        }
+
+        [Theory]
+        [InlineData(EConnections.TCPIP)]
+        [InlineData(EConnections.Redirector)]
+        public void StopEndsAnST0SessionWaitingForASilentStation(EConnections connection)
+        {
+            ScheduleEntry entry = NewCaptureEntry(true);
+            ((XpertTask)entry.Task).Connection = connection;
+            entry.Start();
+            var station = new Thread(() => Send(new byte[0], false)) { IsBackground = true };
+            station.Start();
+            WaitForStatus(entry.Task, "Capturing from 127.0.0.1");
+            StopAndWait(entry);
+            Assert.Equal("Canceled", entry.Task.Status);
+            Assert.True(station.Join(5000));
+        }
+
+        [Fact]
+        public void CaptureOnATakenPortKeepsShowingTheErrorAndStops()
+        {
+            ScheduleEntry entry = NewCaptureEntry(false);
+            var other = new TcpListener(IPAddress.Loopback, port);
+            other.Start();
+            try
+            {
+                entry.Start();
+                Thread.Sleep(2500);
+                DateTime end = DateTime.Now.AddSeconds(3);
+                while (!entry.Task.Error && DateTime.Now < end)
+                    Thread.Sleep(20);
+                Assert.True(entry.Task.Error, entry.Task.Status);
+            }
+            finally
+            {
+                StopAndWait(entry);
+                other.Stop();
+            }
         }
 
         [Fact]

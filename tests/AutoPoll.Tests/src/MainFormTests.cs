@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -31,6 +30,7 @@ namespace AutoPoll.Tests
         {
             form.Shutdown();
             form.Dispose();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
         /// <summary>
@@ -68,6 +68,29 @@ namespace AutoPoll.Tests
             return port;
         }
 
+        private bool[] oldFlags;
+        private int oldPort;
+
+        private void StartBroadcast()
+        {
+            oldFlags = new bool[] { APRegistry.EnableBroadcast, APRegistry.SuppressBroadcastHeader, APRegistry.UseTextBroadcastHeaders };
+            oldPort = APRegistry.BroadcastIPPort;
+            APRegistry.EnableBroadcast = true;
+            APRegistry.SuppressBroadcastHeader = false;
+            APRegistry.UseTextBroadcastHeaders = false;
+            APRegistry.BroadcastIPPort = FreePort();
+            form.ApplyOptions();
+        }
+
+        private void StopBroadcast()
+        {
+            APRegistry.EnableBroadcast = oldFlags[0];
+            APRegistry.SuppressBroadcastHeader = oldFlags[1];
+            APRegistry.UseTextBroadcastHeaders = oldFlags[2];
+            APRegistry.BroadcastIPPort = oldPort;
+            form.ApplyOptions();
+        }
+
         private static byte[] ReadExactly(NetworkStream s, int n)
         {
             byte[] buf = new byte[n];
@@ -84,22 +107,16 @@ namespace AutoPoll.Tests
         }
 
         [Fact]
-        public void NewEntryRunNow_DownloadsAndBroadcastsHeaderAndData()
+        public void NewEntryRunNowDownloadsAndBroadcastsHeaderAndData()
         {
             File.WriteAllText(Path.Combine(dir, "log.csv"),
                 DateTime.Now.AddHours(-2).ToString("MM/dd/yyyy,HH:mm:ss") + ",Stage,1.25,ft,G\r\n" +
                 DateTime.Now.AddHours(-1).ToString("MM/dd/yyyy,HH:mm:ss") + ",Stage,1.50,ft,G\r\n");
             var dev = new DeviceStandIn.Device("xpert", dir);
             var listener = DeviceStandIn.Listener.Start(dev, "xpert", 0);
-            bool[] oldFlags = { APRegistry.EnableBroadcast, APRegistry.SuppressBroadcastHeader, APRegistry.UseTextBroadcastHeaders };
-            int oldPort = APRegistry.BroadcastIPPort;
             try
             {
-                APRegistry.EnableBroadcast = true;
-                APRegistry.SuppressBroadcastHeader = false;
-                APRegistry.UseTextBroadcastHeaders = false;
-                APRegistry.BroadcastIPPort = FreePort();
-                form.ApplyOptions();
+                StartBroadcast();
                 using (var client = new TcpClient("127.0.0.1", APRegistry.BroadcastIPPort))
                 {
                     client.ReceiveTimeout = 60000;
@@ -130,12 +147,35 @@ namespace AutoPoll.Tests
             }
             finally
             {
-                APRegistry.EnableBroadcast = oldFlags[0];
-                APRegistry.SuppressBroadcastHeader = oldFlags[1];
-                APRegistry.UseTextBroadcastHeaders = oldFlags[2];
-                APRegistry.BroadcastIPPort = oldPort;
-                form.ApplyOptions();
+                StopBroadcast();
                 listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void BroadcastDropsADisconnectedClientAndRunsStayOk()
+        {
+            try
+            {
+                StartBroadcast();
+                var dropped = new TcpClient("127.0.0.1", APRegistry.BroadcastIPPort);
+                using (var client = new TcpClient("127.0.0.1", APRegistry.BroadcastIPPort))
+                {
+                    client.ReceiveTimeout = 10000;
+                    Thread.Sleep(500);
+                    dropped.Close();
+                    ContextEntry entry = form.AddEntry(new ScheduleEntry());
+                    for (int i = 1; i <= 3; i++)
+                    {
+                        form.RunNow(entry);
+                        ReadExactly(client.GetStream(), 320);
+                        Assert.False(entry.sched.Error, entry.sched.Status);
+                    }
+                }
+            }
+            finally
+            {
+                StopBroadcast();
             }
         }
 
@@ -149,6 +189,7 @@ namespace AutoPoll.Tests
             form.AddEntry(MainForm.CreateEntry(EDeviceTypes.SDR));
             form.AddEntry(MainForm.CreateEntry(EDeviceTypes.Alpha2));
             string path = Path.Combine(dir, "setup.pol");
+            string oldLast = APRegistry.LastSetupFile;
             form.SaveSchedule(path);
             Assert.Equal(path, APRegistry.LastSetupFile);
 
@@ -172,8 +213,52 @@ namespace AutoPoll.Tests
                 finally
                 {
                     other.Shutdown();
+                    APRegistry.LastSetupFile = oldLast;
                 }
             }
+        }
+
+        [Fact]
+        public void ImportedSDRPollSetupEntriesAreAddedAndStarted()
+        {
+            string path = Path.Combine(dir, "old.rcl");
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(1); // setup version
+                w.Write("River"); w.Write(20); w.Write("127.0.0.1"); w.Write(5003); w.Write(true);
+                w.Write(0L); w.Write(TimeSpan.FromHours(2).Ticks); w.Write(3);
+                w.Write((int)EDownloadTypes.WholeLog); w.Write(0L); w.Write(Path.Combine(dir, "river.csv")); w.Write(0); w.Write(2);
+            }
+            form.ImportSDRPollSetup(path);
+
+            ScheduleEntry s = ((ContextEntry)Assert.Single(form.Entries)).sched;
+            Assert.Equal("River", s.Name);
+            Assert.True(s.Enabled);
+            Assert.Equal(TimeSpan.FromHours(2), s.Interval);
+            Assert.Equal(EConnections.TCPIP, ((SDRTask)s.Task).Connection);
+            Assert.True(s.IsRunning);
+        }
+
+        [Fact]
+        public void RestartAppliesEditedScheduleAndShutdownEndsEveryThread()
+        {
+            ContextEntry plain = form.AddEntry(new ScheduleEntry());
+            plain.sched.Enabled = true;
+            plain.sched.Interval = TimeSpan.FromSeconds(1);
+            // A disabled entry's thread waits forever; only a restart picks up the edit.
+            form.RestartEntry(plain);
+            ScheduleEntry cap = XpertEntry("Cap", FreePort(), EDeviceActions.Capture);
+            cap.Enabled = true;
+            form.AddEntry(cap);
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while ((plain.sched.LastTime == "None" || !cap.Task.IsExecuting) && DateTime.Now < end)
+                Thread.Sleep(100);
+            Assert.NotEqual("None", plain.sched.LastTime);
+            Assert.True(cap.Task.IsExecuting);
+
+            form.Shutdown();
+            Assert.False(plain.sched.IsRunning);
+            Assert.False(cap.IsRunning);
         }
 
         [Fact]

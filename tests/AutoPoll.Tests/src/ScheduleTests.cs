@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Xunit;
 
@@ -28,6 +29,7 @@ namespace AutoPoll.Tests
         /// <summary>
         /// Records each run; fails while Fail is set; with Block set it waits for Cancel.
         /// </summary>
+        [Serializable]
         private class ProbeTask : Task
         {
             public readonly List<DateTime> Scheduled = new List<DateTime>();
@@ -145,9 +147,15 @@ namespace AutoPoll.Tests
         [Fact]
         public void ExecuteNowRunsIdleEntryAndStopCancelsRunAndEndsThread()
         {
-            var entry = new ScheduleEntry();
-            var task = new ProbeTask(entry);
-            entry.Task = task;
+            // An entry as saved and opened again (BinaryFormatter, as the setup file).
+            var saved = new ScheduleEntry();
+            saved.Task = new ProbeTask(saved);
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, saved);
+            stream.Position = 0;
+            var entry = (ScheduleEntry)new BinaryFormatter().Deserialize(stream);
+            var task = (ProbeTask)entry.Task;
+            Assert.Same(entry, task.Schedule);
             entry.Start();
             try
             {

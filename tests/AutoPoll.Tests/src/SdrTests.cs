@@ -3,9 +3,11 @@ using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DeviceStandIn;
 using Garvevex.SDR;
+using Garvevex.SerialComm;
 using Xunit;
 
 namespace AutoPoll.Tests
@@ -47,26 +49,16 @@ namespace AutoPoll.Tests
         }
 
         /// <summary>
-        /// The task of a new schedule entry, reaching the stand-in over TCP/IP as a new task takes
-        /// the address and port from the Options defaults.
+        /// The task of a new schedule entry, reaching the stand-in over TCP/IP as the task dialog
+        /// sets it (its IP port, internal to AutoPoll, set here by reflection).
         /// </summary>
         private T NewTask<T>(Func<ScheduleEntry, T> create, EDeviceActions action) where T : SDRTask
         {
-            string oldAddress = APRegistry.IPAddress;
-            int oldPort = APRegistry.IPPort;
             var entry = new ScheduleEntry();
-            T task;
-            try
-            {
-                APRegistry.IPAddress = "127.0.0.1";
-                APRegistry.IPPort = listener.Port;
-                task = create(entry);
-            }
-            finally
-            {
-                APRegistry.IPAddress = oldAddress;
-                APRegistry.IPPort = oldPort;
-            }
+            T task = create(entry);
+            var portIP = (SerialPortIP)typeof(DeviceTask).GetField("portIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
+            portIP.IPAddress = "127.0.0.1";
+            portIP.IPPort = listener.Port;
             entry.Task = task;
             entry.Name = "SDR";
             task.Action = (int)action;
