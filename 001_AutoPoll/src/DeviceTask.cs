@@ -751,10 +751,11 @@ namespace AutoPoll
                 // Then call this method in the thread that is running capture so it aborts the capture task
                 if (connection != EConnections.Direct && connection != EConnections.Modem)
                     portIP.InterruptRead(true);
+                captureClient?.Close();
                 // From a thread that's not the capture thread, stop the listener, which would otherwise
                 // keep it waiting for a connection AcceptTcpClient().
                 if (captureListener != null)
-                    captureListener.Stop();
+                    captureListener?.Stop();
                 // Cleared here as well as in CaptureTCPIP's finally, so whichever thread runs last
                 // leaves it null.
                 captureListener = null;

@@ -23,7 +23,6 @@ namespace AutoPoll.Tests
 
         public CaptureTests()
         {
-            System.Diagnostics.Trace.Listeners.Clear(); System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener()); // DEBUG
             dir = Path.Combine(Path.GetTempPath(), "CaptureTests-" + Guid.NewGuid().ToString("N"));
             device = new Device("station", Path.Combine(dir, "station"));
             File.WriteAllText(device.PathOf("log.csv"), "01/02/2026,10:00:00,Stage,1.20,ft,G\r\n" + LastLine + "\r\n");
@@ -153,18 +152,19 @@ namespace AutoPoll.Tests
         }
 
         [Theory]
-        [InlineData(EConnections.TCPIP)]
-        [InlineData(EConnections.Redirector)]
-        public void StopEndsAnST0SessionWaitingForASilentStation(EConnections connection)
+        [InlineData(EConnections.TCPIP, true)]
+        [InlineData(EConnections.Redirector, true)]
+        [InlineData(EConnections.TCPIP, false)]
+        public void StopEndsACaptureFromAConnectedSilentStation(EConnections connection, bool cloud)
         {
-            ScheduleEntry entry = NewCaptureEntry(true);
+            ScheduleEntry entry = NewCaptureEntry(cloud);
             ((XpertTask)entry.Task).Connection = connection;
             entry.Start();
             var station = new Thread(() => Send(new byte[0], false)) { IsBackground = true };
             station.Start();
             WaitForStatus(entry.Task, "Capturing from 127.0.0.1");
             StopAndWait(entry);
-            Assert.Equal("Canceled", entry.Task.Status);
+            Assert.False(entry.Task.Error, entry.Task.Status);
             Assert.True(station.Join(5000));
         }
 

@@ -82,6 +82,20 @@ namespace AutoPoll.Tests
             Assert.False(dl.Error, dl.Status);
             Assert.Equal(string.Join("\r\n", device.LogLines(dl.StartTime, dl.EndTime)) + "\r\n", File.ReadAllText(dl.OutputFile));
             Assert.Equal(3, device.LogLines(dl.StartTime, dl.EndTime).Count);
+
+            // a span without readings: the prompt comes straight back, nothing is written
+            port = Connect();
+            var none = new LogDownload(port)
+            {
+                LogFile = "SSP.LOG",
+                StartTime = new DateTime(2026, 1, 3),
+                EndTime = new DateTime(2026, 1, 4),
+                OutputFile = Path.Combine(dir, "none.csv")
+            };
+            Run(none, () => none.IsDownloading);
+            port.Close();
+            Assert.False(none.Error, none.Status);
+            Assert.False(File.Exists(none.OutputFile));
         }
 
         /// <summary>
