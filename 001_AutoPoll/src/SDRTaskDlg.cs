@@ -302,9 +302,9 @@ namespace AutoPoll
                 dlgModem.dlgSerialPort.textBaudRate.Enabled = true;
 
                 // Data bits and stop bits follow the Modbus framing chosen in dlgModbus: RTU gives
-                // 8 and Two, anything else gives 7 and One. The modem port copies whatever the
+                // 7 and Two, anything else gives 8 and One. The modem port copies whatever the
                 // direct port got.
-                dlgSerialPort.DataBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? 8 : 7;
+                dlgSerialPort.DataBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? 7 : 8;
                 dlgSerialPort.cbDataBits.Enabled = false;
                 dlgModem.dlgSerialPort.DataBits = dlgSerialPort.DataBits;
                 dlgModem.dlgSerialPort.cbDataBits.Enabled = false;

@@ -13,7 +13,7 @@ namespace Garvevex.SCP
     /// </summary>
     public static class CRC16
     {
-        public const ushort Polynomial = 0x1021;
+        private const ushort Polynomial = 0x1021;
 
         /// <summary>
         /// Folds byte b into crc.
