@@ -105,7 +105,10 @@ namespace Garvevex.DeviceActions
         }
     }
 
-    public abstract class FileGet : DeviceAction
+    /// <summary>
+    /// A file moved between this machine (LocalFile) and the device (RemoteFile).
+    /// </summary>
+    public abstract class FileTransfer : DeviceAction
     {
         protected string localFile;
         protected string remoteFile;
@@ -122,13 +125,16 @@ namespace Garvevex.DeviceActions
             set { remoteFile = value; }
         }
 
+        public abstract int CurrentPacket { get; }
+        public abstract int TotalPackets { get; }
+    }
+
+    public abstract class FileGet : FileTransfer
+    {
         public bool IsGetting
         {
             get { return Busy; }
         }
-
-        public abstract int CurrentPacket { get; }
-        public abstract int TotalPackets { get; }
 
         protected abstract void GetFile();
 
@@ -138,30 +144,12 @@ namespace Garvevex.DeviceActions
         }
     }
 
-    public abstract class FileSend : DeviceAction
+    public abstract class FileSend : FileTransfer
     {
-        protected string localFile;
-        protected string remoteFile;
-
-        public string LocalFile
-        {
-            get { return localFile; }
-            set { localFile = value; }
-        }
-
-        public string RemoteFile
-        {
-            get { return remoteFile; }
-            set { remoteFile = value; }
-        }
-
         public bool IsSending
         {
             get { return Busy; }
         }
-
-        public abstract int CurrentPacket { get; }
-        public abstract int TotalPackets { get; }
 
         protected abstract void SendFile();
 
