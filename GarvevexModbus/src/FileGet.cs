@@ -10,8 +10,7 @@ namespace Garvevex.Modbus
     public class FileGet : DeviceActions.FileGet
     {
         protected SerialMaster master;
-        private int currentPacket;
-        private int totalPackets;
+        private readonly ItemPackets packets = new ItemPackets();
 
         public FileGet(SerialMaster master)
         {
@@ -23,17 +22,17 @@ namespace Garvevex.Modbus
 
         public override int CurrentPacket
         {
-            get { return currentPacket; }
+            get { return packets.Current; }
         }
 
         public override int TotalPackets
         {
-            get { return totalPackets; }
+            get { return packets.Total; }
         }
 
         protected override void GetFile()
         {
-            currentPacket = 0;
+            packets.Current = 0;
             status = "Opening " + remoteFile + "...";
             int size;
             try
@@ -46,17 +45,7 @@ namespace Garvevex.Modbus
                     throw;
                 throw new IOException("Device has no file " + remoteFile);
             }
-            int packet = ModbusMap.PacketBytes(DataBytesPerPacket);
-            totalPackets = (size + packet - 1) / packet;
-            var data = new byte[size];
-            for (int offset = 0; offset < size && !cancel; offset += packet)
-            {
-                status = string.Format("Getting packet {0} of {1}", currentPacket + 1, totalPackets);
-                byte[] part = ModbusMap.ReadItem(master, offset, Math.Min(packet, size - offset));
-                Array.Copy(part, 0, data, offset, part.Length);
-                currentPacket++;
-            }
-            ModbusMap.Close(master);
+            byte[] data = packets.Read(master, size, DataBytesPerPacket, "Getting packet {0} of {1}", () => cancel, s => status = s);
             if (cancel)
             {
                 status = "Cancelled";

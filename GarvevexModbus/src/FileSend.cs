@@ -10,8 +10,7 @@ namespace Garvevex.Modbus
     public class FileSend : DeviceActions.FileSend
     {
         protected SerialMaster master;
-        private int currentPacket;
-        private int totalPackets;
+        private readonly ItemPackets packets = new ItemPackets();
 
         public FileSend(SerialMaster master)
         {
@@ -23,20 +22,19 @@ namespace Garvevex.Modbus
 
         public override int CurrentPacket
         {
-            get { return currentPacket; }
+            get { return packets.Current; }
         }
 
         public override int TotalPackets
         {
-            get { return totalPackets; }
+            get { return packets.Total; }
         }
 
         protected override void SendFile()
         {
-            currentPacket = 0;
+            packets.Current = 0;
             byte[] data = File.ReadAllBytes(localFile);
-            int packet = ModbusMap.PacketBytes(DataBytesPerPacket);
-            totalPackets = (data.Length + packet - 1) / packet;
+            int packet = packets.Count(data.Length, DataBytesPerPacket);
             status = "Opening " + remoteFile + "...";
             ModbusMap.OpenItem(master, ModbusMap.OpenFileWrite, remoteFile, DateTime.MinValue, DateTime.MinValue, data.Length);
             for (int offset = 0; offset < data.Length; offset += packet)
@@ -47,9 +45,9 @@ namespace Garvevex.Modbus
                     status = "Cancelled";
                     return;
                 }
-                status = string.Format("Sending packet {0} of {1}", currentPacket + 1, totalPackets);
+                status = string.Format("Sending packet {0} of {1}", packets.Current + 1, packets.Total);
                 ModbusMap.WriteItem(master, offset, data, offset, Math.Min(packet, data.Length - offset));
-                currentPacket++;
+                packets.Current++;
             }
             ModbusMap.Close(master);
             status = string.Format("Sent {0} bytes", data.Length);

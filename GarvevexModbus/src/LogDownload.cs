@@ -12,8 +12,7 @@ namespace Garvevex.Modbus
     public class LogDownload : DeviceActions.LogDownload
     {
         protected SerialMaster master;
-        private int currentPacket;
-        private int totalPackets;
+        private readonly ItemPackets packets = new ItemPackets();
 
         public LogDownload(SerialMaster master)
         {
@@ -25,25 +24,15 @@ namespace Garvevex.Modbus
 
         public override int CurrentPacket
         {
-            get { return currentPacket; }
+            get { return packets.Current; }
         }
 
         protected override void Download()
         {
-            currentPacket = 0;
+            packets.Current = 0;
             status = "Opening log " + LogFile + "...";
             int size = ModbusMap.OpenItem(master, ModbusMap.OpenLogRead, LogFile, StartTime, EndTime, 0);
-            int packet = ModbusMap.PacketBytes(DataBytesPerPacket);
-            totalPackets = (size + packet - 1) / packet;
-            var data = new byte[size];
-            for (int offset = 0; offset < size && !cancel; offset += packet)
-            {
-                status = string.Format("Downloading packet {0} of {1}", currentPacket + 1, totalPackets);
-                byte[] part = ModbusMap.ReadItem(master, offset, Math.Min(packet, size - offset));
-                Array.Copy(part, 0, data, offset, part.Length);
-                currentPacket++;
-            }
-            ModbusMap.Close(master);
+            byte[] data = packets.Read(master, size, DataBytesPerPacket, "Downloading packet {0} of {1}", () => cancel, s => status = s);
             if (cancel)
             {
                 status = "Cancelled";

@@ -207,4 +207,37 @@ namespace Garvevex.Modbus
             pdu[pos + 6] = (byte)sub[2];
         }
     }
+
+    /// <summary>
+    /// The packet count of one item transfer (FileGet, FileSend, LogDownload).
+    /// </summary>
+    internal class ItemPackets
+    {
+        public int Current;
+        public int Total;
+
+        // Counts the packets of size bytes; returns the packet size.
+        public int Count(int size, int dataBytesPerPacket)
+        {
+            int packet = ModbusMap.PacketBytes(dataBytesPerPacket);
+            Total = (size + packet - 1) / packet;
+            return packet;
+        }
+
+        // Reads the open item packet by packet until done or cancelled, then closes it.
+        public byte[] Read(SerialMaster master, int size, int dataBytesPerPacket, string status, Func<bool> cancelled, Action<string> setStatus)
+        {
+            int packet = Count(size, dataBytesPerPacket);
+            var data = new byte[size];
+            for (int offset = 0; offset < size && !cancelled(); offset += packet)
+            {
+                setStatus(string.Format(status, Current + 1, Total));
+                byte[] part = ModbusMap.ReadItem(master, offset, Math.Min(packet, size - offset));
+                Array.Copy(part, 0, data, offset, part.Length);
+                Current++;
+            }
+            ModbusMap.Close(master);
+            return data;
+        }
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the field data loggers (see Device.cs): a console program that listens on
 // 127.0.0.1 ports, one per emulated device and protocol front.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -12,7 +13,8 @@ namespace DeviceStandIn
     {
         /// <summary>
         /// DeviceStandIn DATAFOLDER FRONT:PORT[:PASSWORD] ...
-        /// Each front serves its own subfolder DATAFOLDER/KIND, KIND being the front's device.
+        /// Each front serves the device of its kind (subfolder DATAFOLDER/KIND); fronts of one kind,
+        /// such as "xpert" and "modbus-xpert", share that device's files and clock.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -23,12 +25,16 @@ namespace DeviceStandIn
                 Console.WriteLine("usage: DeviceStandIn DATAFOLDER FRONT:PORT[:PASSWORD] ...");
                 return 1;
             }
+            var devices = new Dictionary<string, Device>();
             foreach (string arg in args)
             {
                 if (arg == args[0])
                     continue;
                 string[] parts = arg.Split(':');
-                var device = new Device(DeviceKind(parts[0]), Path.Combine(args[0], DeviceKind(parts[0])));
+                string kind = DeviceKind(parts[0]);
+                Device device;
+                if (!devices.TryGetValue(kind, out device))
+                    devices[kind] = device = new Device(kind, Path.Combine(args[0], kind));
                 if (parts.Length > 2)
                     device.Password = parts[2];
                 Listener.Start(device, parts[0], int.Parse(parts[1]));

@@ -1,7 +1,8 @@
 // Stand-in for the Satlink field device: not a rebuilt device, only a plain emulation that answers
 // SCP (Garvevex.SCP, wire design at the top of GarvevexSCP/src/Packet.cs) from its data folder:
 // log.csv (the readings it logs), setup.txt (its setup) and lastlog.txt (the time of the last
-// entry a since-last transfer sent).
+// entry a since-last transfer sent). ScpFront, the SCP serve loop and answers the SCP fronts
+// share, is here too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,24 +12,29 @@ using Garvevex.SerialComm;
 
 namespace DeviceStandIn
 {
-    public class SatlinkFront
+    /// <summary>
+    /// What the SCP fronts share: the serve loop over a SerialPortIP with the device's SCP
+    /// settings, and the pieces their answers have in common.
+    /// </summary>
+    public abstract class ScpFront
     {
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1);
-        private readonly Device device;
+        protected readonly Device device;
         private readonly TcpClient client;
-        private SerialPortIP port;
-        private bool loggedIn;
+        private readonly SCPPortSettings settings;
+        protected SerialPortIP port;
 
-        public SatlinkFront(Device device, TcpClient client)
+        protected ScpFront(Device device, TcpClient client, SCPPortSettings settings)
         {
             this.device = device;
             this.client = client;
+            this.settings = settings;
         }
 
         public void Run()
         {
             port = new SerialPortIP();
-            port.DetailedSettings = new SatlinkIPSettings();
+            port.DetailedSettings = settings;
             port.OpenFromClient(client);
             try
             {
@@ -37,7 +43,10 @@ namespace DeviceStandIn
                     Packet request = new Packet();
                     if (request.ReadFrame(port))
                     {
-                        Handle(request);
+                        Packet reply = new Packet(request.Opcode);
+                        reply.IsReply = true;
+                        if (Handle(request, reply))
+                            port.Write(reply.ToFrame());
                     }
                     else if (client.Client.Poll(0, SelectMode.SelectRead) && client.Client.Available == 0)
                     {
@@ -51,12 +60,93 @@ namespace DeviceStandIn
             }
         }
 
-        private void Handle(Packet request)
+        /// <summary>
+        /// Answers request in reply; false when the answer has been sent already.
+        /// </summary>
+        protected abstract bool Handle(Packet request, Packet reply);
+
+        /// <summary>
+        /// Sets the clock to the time at 0 of the request; the reply says whether one was given.
+        /// </summary>
+        protected void SetTime(Packet request, Packet reply)
         {
-            Packet reply = new Packet(request.Opcode);
-            reply.IsReply = true;
-            string path;
             DateTime time;
+            bool valid = request.GetTime(0, out time);
+            if (valid)
+                device.SetClock(time);
+            else
+                device.Print("time set refused: no time given");
+            reply.AddBool(valid);
+        }
+
+        /// <summary>
+        /// Adds the stored setup (none: empty) to the reply.
+        /// </summary>
+        protected void ReadSetup(Packet reply, string what)
+        {
+            string path = device.PathOf("setup.txt");
+            byte[] setup = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
+            reply.AddData(setup);
+            device.Print(what + ", " + setup.Length + " bytes");
+        }
+
+        /// <summary>
+        /// The span of a log request: its times at 0 and 7, an open end being the start or end of
+        /// the log; since-last starts after the entry lastlog.txt names.
+        /// </summary>
+        protected void Span(Packet request, bool sinceLast, out DateTime from, out DateTime to)
+        {
+            DateTime t;
+            from = request.GetTime(0, out t) ? t : DateTime.MinValue;
+            to = request.GetTime(7, out t) ? t : DateTime.MaxValue;
+            string markFile = device.PathOf("lastlog.txt");
+            if (sinceLast && File.Exists(markFile))
+                from = DateTime.Parse(File.ReadAllText(markFile).Trim(), Device.Invariant).AddSeconds(1);
+        }
+
+        /// <summary>
+        /// Sends the reply, then binFile by YModem; when it went and mark is set, lastlog.txt keeps
+        /// the time of the last of the readings sent. True when it went.
+        /// </summary>
+        protected bool SendByYModem(Packet reply, string binFile, List<Reading> sent, bool mark)
+        {
+            port.Write(reply.ToFrame());
+            bool ok = new YModem(port).SendFile(binFile);
+            if (ok && mark && sent.Count > 0)
+                File.WriteAllText(device.PathOf("lastlog.txt"), sent[sent.Count - 1].Time.ToString("s", Device.Invariant));
+            return ok;
+        }
+
+        /// <summary>
+        /// A log entry of size bytes led by the reading's time in seconds since 1970, with its
+        /// value as a float at valueAt, both MSB first.
+        /// </summary>
+        protected static byte[] NewEntry(int size, Reading r, int valueAt)
+        {
+            byte[] entry = new byte[size];
+            uint seconds = (uint)(r.Time - Epoch).TotalSeconds;
+            byte[] value = BitConverter.GetBytes((float)r.Value);
+            if (BitConverter.IsLittleEndian)
+                Array.Reverse(value);
+            for (int i = 0; i < 4; i++)
+            {
+                entry[i] = (byte)(seconds >> (24 - 8 * i));
+                entry[valueAt + i] = value[i];
+            }
+            return entry;
+        }
+    }
+
+    public class SatlinkFront : ScpFront
+    {
+        private bool loggedIn;
+
+        public SatlinkFront(Device device, TcpClient client) : base(device, client, new SatlinkIPSettings())
+        {
+        }
+
+        protected override bool Handle(Packet request, Packet reply)
+        {
             switch (request.Opcode)
             {
                 case EOpcodes.LogIn:
@@ -71,21 +161,13 @@ namespace DeviceStandIn
                     device.Print("log transfer baud " + baud);
                     break;
                 case EOpcodes.SatlinkLogTransferStart:
-                    SendLog(request);
-                    return;
+                    SendLog(request, reply);
+                    return false;
                 case EOpcodes.SatlinkTimeSet:
-                    bool valid = request.GetTime(0, out time);
-                    if (valid)
-                        device.SetClock(time);
-                    else
-                        device.Print("time set refused: no time given");
-                    reply.AddBool(valid);
+                    SetTime(request, reply);
                     break;
                 case EOpcodes.SatlinkSetupGet:
-                    path = device.PathOf("setup.txt");
-                    byte[] setup = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
-                    reply.AddData(setup);
-                    device.Print("setup get, " + setup.Length + " bytes");
+                    ReadSetup(reply, "setup get");
                     break;
                 case EOpcodes.SatlinkSetupPut:
                     File.WriteAllBytes(device.PathOf("setup.txt"), request.GetData());
@@ -110,14 +192,12 @@ namespace DeviceStandIn
                     device.Print("unknown opcode " + request.Opcode);
                     break;
             }
-            port.Write(reply.ToFrame());
+            return true;
         }
 
         // Answers a log transfer request and, when accepted, sends the span's entries by YModem.
-        private void SendLog(Packet request)
+        private void SendLog(Packet request, Packet reply)
         {
-            Packet reply = new Packet(request.Opcode);
-            reply.IsReply = true;
             if (device.Password != "" && !loggedIn)
             {
                 reply.AddBool(false);
@@ -126,17 +206,8 @@ namespace DeviceStandIn
                 return;
             }
 
-            DateTime from = DateTime.MinValue;
-            DateTime to = DateTime.MaxValue;
-            DateTime t;
-            string markFile = device.PathOf("lastlog.txt");
-            bool sinceLast = request.GetBool(14);
-            if (request.GetTime(0, out t))
-                from = t;
-            if (request.GetTime(7, out t))
-                to = t;
-            if (sinceLast && File.Exists(markFile))
-                from = DateTime.Parse(File.ReadAllText(markFile).Trim(), Device.Invariant).AddSeconds(1);
+            DateTime from, to;
+            Span(request, request.GetBool(14), out from, out to);
             List<Reading> readings = device.Readings(from, to);
 
             string binFile = device.PathOf("logtransfer.bin");
@@ -147,26 +218,14 @@ namespace DeviceStandIn
             }
 
             reply.AddBool(true);
-            port.Write(reply.ToFrame());
-            bool sent = new YModem(port).SendFile(binFile);
-            if (sent && readings.Count > 0)
-                File.WriteAllText(markFile, readings[readings.Count - 1].Time.ToString("s", Device.Invariant));
+            bool sent = SendByYModem(reply, binFile, readings, true);
             device.Print("log transfer of " + readings.Count + " entries " + (sent ? "sent" : "failed"));
         }
 
         // One 16-byte log entry: seconds since 1970, float value (both MSB first), label, quality.
         private static byte[] Entry(Reading r)
         {
-            byte[] entry = new byte[16];
-            uint seconds = (uint)(r.Time - Epoch).TotalSeconds;
-            byte[] value = BitConverter.GetBytes((float)r.Value);
-            if (BitConverter.IsLittleEndian)
-                Array.Reverse(value);
-            for (int i = 0; i < 4; i++)
-            {
-                entry[i] = (byte)(seconds >> (24 - 8 * i));
-                entry[4 + i] = value[i];
-            }
+            byte[] entry = NewEntry(16, r, 4);
             byte[] label = System.Text.Encoding.ASCII.GetBytes(r.Label);
             Array.Copy(label, 0, entry, 8, Math.Min(label.Length, 7));
             // Quality "G"/"Good" is good, "B"/"Bad" bad, anything else undefined.

@@ -20,55 +20,19 @@ using Garvevex.SerialComm;
 
 namespace DeviceStandIn
 {
-    public class SdrFront
+    public class SdrFront : ScpFront
     {
-        private static readonly DateTime Epoch = new DateTime(1970, 1, 1);
-        private readonly Device device;
-        private readonly TcpClient client;
-        private SerialPortIP port;
-
-        public SdrFront(Device device, TcpClient client)
+        public SdrFront(Device device, TcpClient client) : base(device, client, new SDRIPSettings())
         {
-            this.device = device;
-            this.client = client;
         }
 
-        public void Run()
+        protected override bool Handle(Packet request, Packet reply)
         {
-            port = new SerialPortIP();
-            port.DetailedSettings = new SDRIPSettings();
-            port.OpenFromClient(client);
-            try
-            {
-                while (true)
-                {
-                    Packet request = new Packet();
-                    if (request.ReadFrame(port))
-                    {
-                        Handle(request);
-                    }
-                    else if (client.Client.Poll(0, SelectMode.SelectRead) && client.Client.Available == 0)
-                    {
-                        return;
-                    }
-                }
-            }
-            finally
-            {
-                port.CloseFromClient(client);
-            }
-        }
-
-        private void Handle(Packet request)
-        {
-            Packet reply = new Packet(request.Opcode);
-            reply.IsReply = true;
-            string path = device.PathOf("setup.txt");
             switch (request.Opcode)
             {
                 case EOpcodes.SDR_BEGIN_LOG_DOWNLOAD:
-                    SendLog(request);
-                    return;
+                    SendLog(request, reply);
+                    return false;
                 case EOpcodes.SDR_SETUP_WRITE_LENGTH:
                     byte[] setup = request.GetData();
                     bool valid = setup.Length > 0;
@@ -78,58 +42,39 @@ namespace DeviceStandIn
                             valid = false;
                     }
                     if (valid)
-                        File.WriteAllBytes(path, setup);
+                        File.WriteAllBytes(device.PathOf("setup.txt"), setup);
                     reply.AddBool(valid);
                     device.Print("setup write, " + setup.Length + " bytes " + (valid ? "stored" : "refused"));
                     break;
                 case EOpcodes.SDR_SETUP_READ:
-                    byte[] stored = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
-                    reply.AddData(stored);
-                    device.Print("setup read, " + stored.Length + " bytes");
+                    ReadSetup(reply, "setup read");
                     break;
                 case EOpcodes.SDR_TIME_SET:
-                    DateTime time;
-                    bool ok = request.GetTime(0, out time);
-                    if (ok)
-                        device.SetClock(time);
-                    else
-                        device.Print("time set refused: no time given");
-                    reply.AddBool(ok);
+                    SetTime(request, reply);
                     break;
                 default:
                     device.Print("unknown opcode " + request.Opcode);
                     break;
             }
-            port.Write(reply.ToFrame());
+            return true;
         }
 
         // Answers with the baud of the transfer (the one asked for; 9600 when none) and sends the
         // span's entries by YModem. Open ends are the start or end of the log; since-last starts
         // after the last entry a real download sent. A request that is not the designed 20 bytes
         // gets an empty reply and no transfer.
-        private void SendLog(Packet request)
+        private void SendLog(Packet request, Packet reply)
         {
-            Packet reply = new Packet(request.Opcode);
-            reply.IsReply = true;
             if (request.GetData().Length != 20)
             {
                 port.Write(reply.ToFrame());
                 device.Print("log download refused: request of " + request.GetData().Length + " bytes, not 20");
                 return;
             }
-            DateTime from = DateTime.MinValue;
-            DateTime to = DateTime.MaxValue;
-            DateTime t;
-            if (request.GetTime(0, out t))
-                from = t;
-            if (request.GetTime(7, out t))
-                to = t;
-            bool sinceLast = request.GetBool(14);
+            DateTime from, to;
+            Span(request, request.GetBool(14), out from, out to);
             int baud = request.GetINT32(15);
             bool real = request.GetBool(19);
-            string markFile = device.PathOf("lastlog.txt");
-            if (sinceLast && File.Exists(markFile))
-                from = DateTime.Parse(File.ReadAllText(markFile).Trim(), Device.Invariant).AddSeconds(1);
 
             int skipped = 0;
             var entries = new List<Reading>();
@@ -152,10 +97,7 @@ namespace DeviceStandIn
             }
 
             reply.AddINT32(baud == 0 ? (int)BaudRates.BPS9600 : baud);
-            port.Write(reply.ToFrame());
-            bool sent = new YModem(port).SendFile(binFile);
-            if (sent && real && entries.Count > 0)
-                File.WriteAllText(markFile, entries[entries.Count - 1].Time.ToString("s", Device.Invariant));
+            bool sent = SendByYModem(reply, binFile, entries, real);
             device.Print("log download of " + entries.Count + " entries (" + skipped + " unknown labels) at "
                 + baud + " baud " + (sent ? "sent" : "failed"));
         }
@@ -163,16 +105,7 @@ namespace DeviceStandIn
         // One 32-byte entry: seconds since 1970, type, float value (MSB first), quality, units, name.
         private static byte[] Entry(Reading r, ELogEntryTypes type)
         {
-            byte[] entry = new byte[LogEntry.SizeOfLogEntry];
-            uint seconds = (uint)(r.Time - Epoch).TotalSeconds;
-            byte[] value = BitConverter.GetBytes((float)r.Value);
-            if (BitConverter.IsLittleEndian)
-                Array.Reverse(value);
-            for (int i = 0; i < 4; i++)
-            {
-                entry[i] = (byte)(seconds >> (24 - 8 * i));
-                entry[6 + i] = value[i];
-            }
+            byte[] entry = NewEntry(LogEntry.SizeOfLogEntry, r, 6);
             entry[4] = (byte)((ushort)type >> 8);
             entry[5] = (byte)type;
             string q = r.Quality.Trim().ToUpperInvariant();

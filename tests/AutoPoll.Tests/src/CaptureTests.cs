@@ -14,23 +14,16 @@ namespace AutoPoll.Tests
     /// Capture entries over TCP/IP, fed by the stand-in station: raw data, and Hydromet Cloud (ST0)
     /// reports with the server's login and queued commands.
     /// </summary>
-    public class CaptureTests : IDisposable
+    public class CaptureTests : TempDirTests
     {
         private const string LastLine = "01/02/2026,10:15:00,Stage,1.25,ft,G";
-        private readonly string dir;
         private readonly Device device;
         private int port;
 
         public CaptureTests()
         {
-            dir = Path.Combine(Path.GetTempPath(), "CaptureTests-" + Guid.NewGuid().ToString("N"));
             device = new Device("station", Path.Combine(dir, "station"));
             File.WriteAllText(device.PathOf("log.csv"), "01/02/2026,10:00:00,Stage,1.20,ft,G\r\n" + LastLine + "\r\n");
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
         private string PathOf(string name)
@@ -44,30 +37,11 @@ namespace AutoPoll.Tests
         /// </summary>
         private ScheduleEntry NewCaptureEntry(bool cloud)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string oldAddress = APRegistry.IPAddress;
-            int oldPort = APRegistry.IPPort;
-            var entry = new ScheduleEntry();
-            XpertTask task;
-            try
-            {
-                APRegistry.IPAddress = "127.0.0.1";
-                APRegistry.IPPort = port;
-                task = new XpertTask(entry);
-            }
-            finally
-            {
-                APRegistry.IPAddress = oldAddress;
-                APRegistry.IPPort = oldPort;
-            }
-            entry.Task = task;
-            entry.Name = "Capture";
+            port = TestSupport.FreePort();
+            XpertTask task = TestSupport.NewTask(port, "Capture", e => new XpertTask(e));
+            ScheduleEntry entry = task.Schedule;
             entry.Enabled = true;
             task.Action = (int)EDeviceActions.Capture;
-            task.Connection = EConnections.TCPIP;
             task.UseHydrometCloudProtocol = cloud;
             task.DownloadOutputFile = PathOf("selftimed.txt");
             task.ST0.AlarmTxCaptureFile = PathOf("alarms.txt");
@@ -106,19 +80,14 @@ namespace AutoPoll.Tests
 
         private static void WaitForStatus(Task task, string status)
         {
-            DateTime end = DateTime.Now.AddSeconds(10);
-            while (!(task.IsExecuting && task.Status == status) && DateTime.Now < end)
-                Thread.Sleep(20);
+            TestSupport.WaitFor(() => task.IsExecuting && task.Status == status, 10000);
             Thread.Sleep(200);
         }
 
         private void StopAndWait(ScheduleEntry entry)
         {
             entry.Stop();
-            DateTime end = DateTime.Now.AddSeconds(10);
-            while (entry.IsRunning && DateTime.Now < end)
-                Thread.Sleep(50);
-            bool stopped = !entry.IsRunning;
+            bool stopped = TestSupport.WaitFor(() => !entry.IsRunning, 10000);
             if (!stopped)
             {
                 // Release a capture stuck in accept so no thread outlives the test.
@@ -178,9 +147,7 @@ namespace AutoPoll.Tests
             {
                 entry.Start();
                 Thread.Sleep(2500);
-                DateTime end = DateTime.Now.AddSeconds(3);
-                while (!entry.Task.Error && DateTime.Now < end)
-                    Thread.Sleep(20);
+                TestSupport.WaitFor(() => entry.Task.Error, 3000);
                 Assert.True(entry.Task.Error, entry.Task.Status);
             }
             finally

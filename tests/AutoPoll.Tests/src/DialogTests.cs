@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Garvevex.SerialComm;
 using Xunit;
@@ -46,8 +45,7 @@ namespace AutoPoll.Tests
 
         private static int IPPortOf(Task task)
         {
-            FieldInfo f = typeof(DeviceTask).GetField("portIP", BindingFlags.NonPublic | BindingFlags.Instance);
-            return ((SerialPortIP)f.GetValue(task)).IPPort;
+            return TestSupport.PortIP(task).IPPort;
         }
 
         /// <summary>

@@ -1,36 +1,32 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using AutoPoll;
 using Garvevex.SerialComm;
 using Xunit;
+using static AutoPoll.Tests.TestSupport;
 
 namespace AutoPoll.Tests
 {
     /// <summary>
     /// The main window's own paths: new entry, run now, save/open, broadcast, event log.
     /// </summary>
-    public class MainFormTests : IDisposable
+    public class MainFormTests : TempDirTests
     {
-        private readonly string dir;
         private readonly MainForm form;
 
         public MainFormTests()
         {
-            dir = Path.Combine(Path.GetTempPath(), "apmain" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             form = new MainForm();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             form.Shutdown();
             form.Dispose();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         /// <summary>
@@ -45,7 +41,7 @@ namespace AutoPoll.Tests
             task.Action = (int)action;
             task.DownloadType = EDownloadTypes.WholeLog;
             task.DownloadOutputFile = Path.Combine(dir, name + ".csv");
-            SerialPortIP ip = (SerialPortIP)typeof(DeviceTask).GetField("portIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
+            SerialPortIP ip = TestSupport.PortIP(task);
             ip.IPAddress = "127.0.0.1";
             ip.IPPort = port;
             return sched;
@@ -53,19 +49,8 @@ namespace AutoPoll.Tests
 
         private static void WaitRun(ScheduleEntry sched)
         {
-            DateTime end = DateTime.Now.AddSeconds(60);
-            while ((sched.LastTime == "None" || sched.Task.IsExecuting) && DateTime.Now < end)
-                Thread.Sleep(100);
+            WaitFor(() => sched.LastTime != "None" && !sched.Task.IsExecuting, 60000);
             Thread.Sleep(300);
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         private bool[] oldFlags;
@@ -109,11 +94,7 @@ namespace AutoPoll.Tests
         [Fact]
         public void NewEntryRunNowDownloadsAndBroadcastsHeaderAndData()
         {
-            File.WriteAllText(Path.Combine(dir, "log.csv"),
-                DateTime.Now.AddHours(-2).ToString("MM/dd/yyyy,HH:mm:ss") + ",Stage,1.25,ft,G\r\n" +
-                DateTime.Now.AddHours(-1).ToString("MM/dd/yyyy,HH:mm:ss") + ",Stage,1.50,ft,G\r\n");
-            var dev = new DeviceStandIn.Device("xpert", dir);
-            var listener = DeviceStandIn.Listener.Start(dev, "xpert", 0);
+            StartStandIn("xpert", "xpert", Row(DateTime.Now.AddHours(-2), "Stage", "1.25"), Row(DateTime.Now.AddHours(-1), "Stage", "1.50"));
             try
             {
                 StartBroadcast();
@@ -148,7 +129,6 @@ namespace AutoPoll.Tests
             finally
             {
                 StopBroadcast();
-                listener.Stop();
             }
         }
 
@@ -250,9 +230,7 @@ namespace AutoPoll.Tests
             ScheduleEntry cap = XpertEntry("Cap", FreePort(), EDeviceActions.Capture);
             cap.Enabled = true;
             form.AddEntry(cap);
-            DateTime end = DateTime.Now.AddSeconds(10);
-            while ((plain.sched.LastTime == "None" || !cap.Task.IsExecuting) && DateTime.Now < end)
-                Thread.Sleep(100);
+            WaitFor(() => plain.sched.LastTime != "None" && cap.Task.IsExecuting, 10000);
             Assert.NotEqual("None", plain.sched.LastTime);
             Assert.True(cap.Task.IsExecuting);
 

@@ -1,10 +1,9 @@
 using System;
-using System.Globalization;
 using System.IO;
-using System.Threading;
 using DeviceStandIn;
 using Garvevex.Modbus;
 using Xunit;
+using static AutoPoll.Tests.TestSupport;
 
 namespace AutoPoll.Tests
 {
@@ -12,29 +11,10 @@ namespace AutoPoll.Tests
     /// Xpert and SDR entries with protocol Modbus over TCP/IP against the stand-in's Modbus fronts:
     /// log download, time sync, setup get and send, a wrong device ID; and the frame checks.
     /// </summary>
-    public class ModbusTests : IDisposable
+    public class ModbusTests : TempDirTests
     {
-        private readonly string dir;
         private readonly DateTime now = DateTime.Now;
         private Device device;
-        private Listener listener;
-
-        public ModbusTests()
-        {
-            dir = Path.Combine(Path.GetTempPath(), "ModbusTests-" + Guid.NewGuid().ToString("N"));
-        }
-
-        public void Dispose()
-        {
-            if (listener != null)
-                listener.Stop();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        private static string Line(DateTime t, string label, string value)
-        {
-            return t.ToString("MM/dd/yyyy,HH:mm:ss", CultureInfo.InvariantCulture) + "," + label + "," + value + ",ft,G";
-        }
 
         /// <summary>
         /// A task of a schedule entry for the stand-in device kind ("xpert" or "sdr"), over TCP/IP
@@ -42,55 +22,26 @@ namespace AutoPoll.Tests
         /// </summary>
         private DeviceTask NewTask(string kind, EDeviceActions action)
         {
-            device = new Device(kind, Path.Combine(dir, kind));
-            File.WriteAllLines(device.PathOf("log.csv"), new[]
-            {
-                Line(now.AddHours(-3), "Stage", "1.5"),
-                Line(now.AddMinutes(-90), "Stage", "1.25"),
-                Line(now.AddMinutes(-30), "Battery", "12.75"),
-            });
-            listener = Listener.Start(device, "modbus-" + kind, 0);
-
-            string oldAddress = APRegistry.IPAddress;
-            int oldPort = APRegistry.IPPort;
-            var entry = new ScheduleEntry();
+            device = StartStandIn(kind, "modbus-" + kind,
+                Row(now.AddHours(-3), "Stage", "1.5"),
+                Row(now.AddMinutes(-90), "Stage", "1.25"),
+                Row(now.AddMinutes(-30), "Battery", "12.75"));
             DeviceTask task;
-            try
+            if (kind == "xpert")
             {
-                APRegistry.IPAddress = "127.0.0.1";
-                APRegistry.IPPort = listener.Port;
-                if (kind == "xpert")
-                {
-                    task = new XpertTask(entry);
-                    task.Protocol = Garvevex.Xpert.EProtocols.Modbus;
-                }
-                else
-                {
-                    task = new SDRTask(entry);
-                    task.Protocol = Garvevex.SDR.EProtocols.Modbus;
-                }
+                task = TestSupport.NewTask(listener.Port, kind, e => new XpertTask(e));
+                task.Protocol = Garvevex.Xpert.EProtocols.Modbus;
             }
-            finally
+            else
             {
-                APRegistry.IPAddress = oldAddress;
-                APRegistry.IPPort = oldPort;
+                task = TestSupport.NewTask(listener.Port, kind, e => new SDRTask(e));
+                task.Protocol = Garvevex.SDR.EProtocols.Modbus;
             }
-            entry.Task = task;
-            entry.Name = kind;
             task.Action = (int)action;
-            task.Connection = EConnections.TCPIP;
             task.DownloadOutputFile = Path.Combine(dir, kind + ".csv");
             task.LocalFile = Path.Combine(dir, "local.setup");
             task.RemoteFile = "device.setup";
             return task;
-        }
-
-        // Runs the task as the entry's thread does, bounded in time.
-        private void Execute(DeviceTask task)
-        {
-            var t = new Thread(() => task.Execute(now)) { IsBackground = true };
-            t.Start();
-            Assert.True(t.Join(60000), "task did not finish");
         }
 
         [Theory]
@@ -103,10 +54,10 @@ namespace AutoPoll.Tests
             task.DownloadSpan = TimeSpan.FromHours(2);
             task.SeparateDateTime = separateDateTime;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
-            string[] expected = { Line(now.AddMinutes(-90), "Stage", "1.25"), Line(now.AddMinutes(-30), "Battery", "12.75") };
+            string[] expected = { Row(now.AddMinutes(-90), "Stage", "1.25"), Row(now.AddMinutes(-30), "Battery", "12.75") };
             if (!separateDateTime)
                 expected = Array.ConvertAll(expected, l => l.Substring(0, 10) + " " + l.Substring(11));
             Assert.Equal(expected, File.ReadAllLines(task.DownloadOutputFile));
@@ -121,7 +72,7 @@ namespace AutoPoll.Tests
             device.SetClock(now.AddHours(-5));
             task.LocalTimeOffset = 90;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.InRange((device.Now - DateTime.Now.AddMinutes(90)).TotalSeconds, -5, 5);
@@ -138,7 +89,7 @@ namespace AutoPoll.Tests
             new Random(1).NextBytes(setup);
             File.WriteAllBytes(device.PathOf("device.setup"), setup);
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal(setup, File.ReadAllBytes(task.LocalFile));
@@ -152,7 +103,7 @@ namespace AutoPoll.Tests
             DeviceTask task = NewTask(kind, EDeviceActions.SendSetup);
             File.WriteAllText(task.LocalFile, "station=North Fork\r\ninterval=15\r\n");
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal(File.ReadAllBytes(task.LocalFile), File.ReadAllBytes(device.PathOf("device.setup")));
@@ -168,7 +119,7 @@ namespace AutoPoll.Tests
             device.DeviceID = 7;
             device.SetClock(now.AddHours(-5));
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.True(task.Error);
             Assert.Contains("No answer from device ID 1", task.Status);

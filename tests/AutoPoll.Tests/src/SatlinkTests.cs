@@ -1,9 +1,8 @@
 using System;
-using System.Globalization;
 using System.IO;
-using System.Threading;
 using DeviceStandIn;
 using Xunit;
+using static AutoPoll.Tests.TestSupport;
 
 namespace AutoPoll.Tests
 {
@@ -11,41 +10,23 @@ namespace AutoPoll.Tests
     /// Satlink entries over TCP/IP (SCP) against the stand-in Satlink: log download, time sync,
     /// setup get and send, and the refused download.
     /// </summary>
-    public class SatlinkTests : IDisposable
+    public class SatlinkTests : TempDirTests
     {
-        private readonly string dir;
         private readonly Device device;
-        private readonly Listener listener;
         private readonly DateTime now = DateTime.Now;
 
         public SatlinkTests()
         {
-            dir = Path.Combine(Path.GetTempPath(), "SatlinkTests-" + Guid.NewGuid().ToString("N"));
-            device = new Device("satlink", Path.Combine(dir, "satlink"));
+            device = StartStandIn("satlink", "satlink",
+                Row(now.AddHours(-3), "Stage", "1.5"),
+                Row(now.AddMinutes(-90), "Stage", "1.25"),
+                Row(now.AddMinutes(-30), "Battery", "12.75", "B"));
             device.Password = "secret";
-            File.WriteAllLines(device.PathOf("log.csv"), new[]
-            {
-                Line(now.AddHours(-3), "Stage", "1.5", "G"),
-                Line(now.AddMinutes(-90), "Stage", "1.25", "G"),
-                Line(now.AddMinutes(-30), "Battery", "12.75", "B"),
-            });
-            listener = Listener.Start(device, "satlink", 0);
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        private static string Line(DateTime t, string label, string value, string quality)
-        {
-            return t.ToString("MM/dd/yyyy,HH:mm:ss", CultureInfo.InvariantCulture) + "," + label + "," + value + ",ft," + quality;
         }
 
         private static string CsvLine(DateTime t, string label, string value, string quality)
         {
-            return t.ToString("MM/dd/yyyy,HH:mm:ss", CultureInfo.InvariantCulture) + "," + label + "," + value + "," + quality;
+            return Stamp(t) + "," + label + "," + value + "," + quality;
         }
 
         /// <summary>
@@ -54,37 +35,12 @@ namespace AutoPoll.Tests
         /// </summary>
         private SatlinkTask NewTask(EDeviceActions action)
         {
-            string oldAddress = APRegistry.IPAddress;
-            int oldPort = APRegistry.IPPort;
-            var entry = new ScheduleEntry();
-            SatlinkTask task;
-            try
-            {
-                APRegistry.IPAddress = "127.0.0.1";
-                APRegistry.IPPort = listener.Port;
-                task = new SatlinkTask(entry);
-            }
-            finally
-            {
-                APRegistry.IPAddress = oldAddress;
-                APRegistry.IPPort = oldPort;
-            }
-            entry.Task = task;
-            entry.Name = "Satlink";
+            SatlinkTask task = TestSupport.NewTask(listener.Port, "Satlink", e => new SatlinkTask(e));
             task.Action = (int)action;
-            task.Connection = EConnections.TCPIP;
             task.DownloadOutputFile = Path.Combine(dir, "satlink.csv");
             task.RequiresLogin = true;
             task.Password = "secret";
             return task;
-        }
-
-        // Runs the task as the entry's thread does, bounded in time.
-        private void Execute(SatlinkTask task)
-        {
-            var t = new Thread(() => task.Execute(now)) { IsBackground = true };
-            t.Start();
-            Assert.True(t.Join(60000), "task did not finish");
         }
 
         [Fact]
@@ -94,7 +50,7 @@ namespace AutoPoll.Tests
             task.DownloadType = EDownloadTypes.RecentSpan;
             task.DownloadSpan = TimeSpan.FromHours(2);
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal("OK", task.Status);
@@ -111,7 +67,7 @@ namespace AutoPoll.Tests
             SatlinkTask task = NewTask(EDeviceActions.DownloadLog);
             task.DownloadType = EDownloadTypes.WholeLog;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal(3, File.ReadAllLines(task.DownloadOutputFile).Length);
@@ -127,7 +83,7 @@ namespace AutoPoll.Tests
             task.RequiresLogin = requiresLogin;
             task.Password = password;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.True(task.Error);
             Assert.Equal("Error: Satlink refused download command.", task.Status);
@@ -141,7 +97,7 @@ namespace AutoPoll.Tests
             SatlinkTask task = NewTask(EDeviceActions.SyncTime);
             task.LocalTimeOffset = 90;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.InRange((device.Now - DateTime.Now.AddMinutes(90)).TotalSeconds, -5, 5);
@@ -154,7 +110,7 @@ namespace AutoPoll.Tests
             SatlinkTask task = NewTask(EDeviceActions.GetSetup);
             task.LocalFile = Path.Combine(dir, "got.txt");
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal("INTERVAL=15\r\nTX=ON\r\n", File.ReadAllText(task.LocalFile));
@@ -167,7 +123,7 @@ namespace AutoPoll.Tests
             task.LocalFile = Path.Combine(dir, "send.txt");
             File.WriteAllText(task.LocalFile, "INTERVAL=60\r\n");
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal("INTERVAL=60\r\n", File.ReadAllText(device.PathOf("setup.txt")));

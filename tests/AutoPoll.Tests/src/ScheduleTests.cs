@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Xunit;
+using static AutoPoll.Tests.TestSupport;
 
 namespace AutoPoll.Tests
 {
@@ -11,21 +12,8 @@ namespace AutoPoll.Tests
     /// ScheduleEntry's thread running a task: timing, retries, statistics, Run Now and Stop; and
     /// DeviceTask.GetStartTime's rules for the start of a download.
     /// </summary>
-    public class ScheduleTests : IDisposable
+    public class ScheduleTests : TempDirTests
     {
-        private readonly string dir;
-
-        public ScheduleTests()
-        {
-            dir = Path.Combine(Path.GetTempPath(), "ScheduleTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
         /// <summary>
         /// Records each run; fails while Fail is set; with Block set it waits for Cancel.
         /// </summary>
@@ -53,18 +41,6 @@ namespace AutoPoll.Tests
                     throw new Exception("device did not answer");
                 status = "OK";
             }
-        }
-
-        private static bool WaitFor(Func<bool> done, int ms)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done())
-            {
-                if (DateTime.Now > end)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
         }
 
         /// <summary>

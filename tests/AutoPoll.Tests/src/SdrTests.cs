@@ -1,14 +1,12 @@
 using System;
 using System.Collections;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using DeviceStandIn;
 using Garvevex.SDR;
 using Garvevex.SerialComm;
 using Xunit;
+using static AutoPoll.Tests.TestSupport;
 
 namespace AutoPoll.Tests
 {
@@ -17,37 +15,9 @@ namespace AutoPoll.Tests
     /// Group CSV, time sync, setup get and send, the refused setup; LogConvert's handling of
     /// unused and bad entries; the SDRPoll setup import.
     /// </summary>
-    public class SdrTests : IDisposable
+    public class SdrTests : TempDirTests
     {
-        private readonly string dir;
         private readonly DateTime now = DateTime.Now;
-        private Listener listener;
-
-        public SdrTests()
-        {
-            dir = Path.Combine(Path.GetTempPath(), "SdrTests-" + Guid.NewGuid().ToString("N"));
-        }
-
-        public void Dispose()
-        {
-            if (listener != null)
-                listener.Stop();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        private static string Time(DateTime t)
-        {
-            return t.ToString("MM/dd/yyyy,HH:mm:ss", CultureInfo.InvariantCulture);
-        }
-
-        private Device StartDevice(string kind, params string[] log)
-        {
-            var device = new Device(kind, Path.Combine(dir, kind));
-            File.WriteAllLines(device.PathOf("log.csv"), log);
-            listener = Listener.Start(device, kind, 0);
-            return device;
-        }
-
         /// <summary>
         /// The task of a new schedule entry, reaching the stand-in over TCP/IP as the task dialog
         /// sets it (its IP port, internal to AutoPoll, set here by reflection).
@@ -56,7 +26,7 @@ namespace AutoPoll.Tests
         {
             var entry = new ScheduleEntry();
             T task = create(entry);
-            var portIP = (SerialPortIP)typeof(DeviceTask).GetField("portIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
+            SerialPortIP portIP = TestSupport.PortIP(task);
             portIP.IPAddress = "127.0.0.1";
             portIP.IPPort = listener.Port;
             entry.Task = task;
@@ -72,37 +42,29 @@ namespace AutoPoll.Tests
             return NewTask(e => new SDRTask(e), action);
         }
 
-        // Runs the task as the entry's thread does, bounded in time.
-        private void Execute(Task task)
-        {
-            var t = new Thread(() => task.Execute(now)) { IsBackground = true };
-            t.Start();
-            Assert.True(t.Join(60000), "task did not finish");
-        }
-
         [Fact]
         public void DownloadLog_FlatCsvHoldsTheSpansMeasurements()
         {
-            StartDevice("sdr",
-                Time(now.AddHours(-3)) + ",STAGE,1.5,ft,G",
-                Time(now.AddMinutes(-90)) + ",Stage,1.25,ft,G",
-                Time(now.AddMinutes(-90)) + ",BATTERY_VOLTAGE,12.75,volts,B",
-                Time(now.AddMinutes(-60)) + ",POWERUP_RESET,NaN,,",
-                Time(now.AddMinutes(-30)) + ",DISCHARGE,3.14159,cfs,G");
+            StartStandIn("sdr", "sdr",
+                Stamp(now.AddHours(-3)) + ",STAGE,1.5,ft,G",
+                Stamp(now.AddMinutes(-90)) + ",Stage,1.25,ft,G",
+                Stamp(now.AddMinutes(-90)) + ",BATTERY_VOLTAGE,12.75,volts,B",
+                Stamp(now.AddMinutes(-60)) + ",POWERUP_RESET,NaN,,",
+                Stamp(now.AddMinutes(-30)) + ",DISCHARGE,3.14159,cfs,G");
             SDRTask task = NewTask(EDeviceActions.DownloadLog);
             task.DownloadType = EDownloadTypes.RecentSpan;
             task.DownloadSpan = TimeSpan.FromHours(2);
             task.RightDigits = 3;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal("OK", task.Status);
             Assert.Equal(new[]
             {
-                Time(now.AddMinutes(-90)) + ",Stage,1.250,ft,Good",
-                Time(now.AddMinutes(-90)) + ",BATTERY_VOLTAGE,12.750,volts,Bad",
-                Time(now.AddMinutes(-30)) + ",DISCHARGE,3.142,cfs,Good",
+                Stamp(now.AddMinutes(-90)) + ",Stage,1.250,ft,Good",
+                Stamp(now.AddMinutes(-90)) + ",BATTERY_VOLTAGE,12.750,volts,Bad",
+                Stamp(now.AddMinutes(-30)) + ",DISCHARGE,3.142,cfs,Good",
             }, File.ReadAllLines(task.DownloadOutputFile));
             Assert.False(File.Exists(task.DownloadOutputFile + ".bin"));
         }
@@ -110,12 +72,12 @@ namespace AutoPoll.Tests
         [Fact]
         public void DownloadLog_DitchMasterGroupCsvPlacesDualSensorAndEvents()
         {
-            StartDevice("ditchmaster",
-                Time(now.AddMinutes(-50)) + ",DITCH_LEVEL,2.54,ft,G",
-                Time(now.AddMinutes(-50)) + ",CANAL_LEVEL,4,ft,G",
-                Time(now.AddMinutes(-50)) + ",GATE_MOVING,NaN,,",
-                Time(now.AddMinutes(-20)) + ",DITCH_LEVEL,2.61,ft,B",
-                Time(now.AddMinutes(-20)) + ",BATTERY_VOLTAGE,12.5,volts,G");
+            StartStandIn("ditchmaster", "ditchmaster",
+                Stamp(now.AddMinutes(-50)) + ",DITCH_LEVEL,2.54,ft,G",
+                Stamp(now.AddMinutes(-50)) + ",CANAL_LEVEL,4,ft,G",
+                Stamp(now.AddMinutes(-50)) + ",GATE_MOVING,NaN,,",
+                Stamp(now.AddMinutes(-20)) + ",DITCH_LEVEL,2.61,ft,B",
+                Stamp(now.AddMinutes(-20)) + ",BATTERY_VOLTAGE,12.5,volts,G");
             DitchMasterTask task = NewTask(e => new DitchMasterTask(e), EDeviceActions.DownloadLog);
             task.DownloadType = EDownloadTypes.WholeLog;
             task.DownloadFormat = EDownloadFormats.Group;
@@ -123,7 +85,7 @@ namespace AutoPoll.Tests
             task.DualSensorEnabled = true;
             task.RightDigits = 1;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             string[] first = new string[25], second = new string[25];
@@ -136,8 +98,8 @@ namespace AutoPoll.Tests
             second[12] = "12.5"; second[13] = "volts"; second[14] = "Good";
             Assert.Equal(new[]
             {
-                Time(now.AddMinutes(-50)) + "," + string.Join(",", first),
-                Time(now.AddMinutes(-20)) + "," + string.Join(",", second),
+                Stamp(now.AddMinutes(-50)) + "," + string.Join(",", first),
+                Stamp(now.AddMinutes(-20)) + "," + string.Join(",", second),
             }, File.ReadAllLines(task.DownloadOutputFile));
             Assert.False(File.Exists(task.DownloadOutputFile + ".bin"));
         }
@@ -145,12 +107,12 @@ namespace AutoPoll.Tests
         [Fact]
         public void SyncTime_SetsTheDeviceClockWithTheLocalOffset()
         {
-            Device device = StartDevice("sdr");
+            Device device = StartStandIn("sdr", "sdr");
             device.SetClock(now.AddHours(-5));
             SDRTask task = NewTask(EDeviceActions.SyncTime);
             task.LocalTimeOffset = -60;
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.InRange((device.Now - DateTime.Now.AddMinutes(-60)).TotalSeconds, -5, 5);
@@ -159,12 +121,12 @@ namespace AutoPoll.Tests
         [Fact]
         public void GetSetup_SavesTheDeviceSetup()
         {
-            Device device = StartDevice("sdr");
+            Device device = StartStandIn("sdr", "sdr");
             File.WriteAllText(device.PathOf("setup.txt"), "SITE=North\r\nRATE=15\r\n");
             SDRTask task = NewTask(EDeviceActions.GetSetup);
             task.LocalFile = Path.Combine(dir, "got.txt");
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.False(task.Error, task.Status);
             Assert.Equal("SITE=North\r\nRATE=15\r\n", File.ReadAllText(task.LocalFile));
@@ -175,13 +137,13 @@ namespace AutoPoll.Tests
         [InlineData("", true, "SDR rejected the setup file.", "RATE=15\r\n")]
         public void SendSetup_StoresAValidSetupAndReportsARejectedOne(string setup, bool error, string status, string stored)
         {
-            Device device = StartDevice("sdr");
+            Device device = StartStandIn("sdr", "sdr");
             File.WriteAllText(device.PathOf("setup.txt"), "RATE=15\r\n");
             SDRTask task = NewTask(EDeviceActions.SendSetup);
             task.LocalFile = Path.Combine(dir, "send.txt");
             File.WriteAllText(task.LocalFile, setup);
 
-            Execute(task);
+            Execute(task, now);
 
             Assert.Equal(error, task.Error);
             Assert.Equal(status, task.Status);
@@ -209,7 +171,6 @@ namespace AutoPoll.Tests
 
         private LogConvert Convert(params byte[][] entries)
         {
-            Directory.CreateDirectory(dir);
             var converter = new LogConvert();
             converter.InputFileName = Path.Combine(dir, "in.bin");
             converter.OutputFileName = Path.Combine(dir, "out.csv");
@@ -217,9 +178,7 @@ namespace AutoPoll.Tests
             converter.RightDigits = 2;
             File.WriteAllBytes(converter.InputFileName, entries.SelectMany(e => e).ToArray());
             converter.Start();
-            for (int i = 0; i < 600 && converter.IsConverting; i++)
-                Thread.Sleep(100);
-            Assert.False(converter.IsConverting);
+            Assert.True(TestSupport.WaitFor(() => !converter.IsConverting, 60000));
             return converter;
         }
 

@@ -1,10 +1,9 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Threading;
 using DeviceStandIn;
 using Xunit;
+using static AutoPoll.Tests.TestSupport;
 
 namespace AutoPoll.Tests
 {
@@ -13,57 +12,8 @@ namespace AutoPoll.Tests
     /// an Alpha logger download, sync, get and send setup; the monitor family downloads with its
     /// content and layout choices.
     /// </summary>
-    public class TaskTests : IDisposable
+    public class TaskTests : TempDirTests
     {
-        private readonly string dir;
-
-        public TaskTests()
-        {
-            dir = Path.Combine(Path.GetTempPath(), "TaskTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        private static string Stamp(DateTime t)
-        {
-            return t.ToString("MM/dd/yyyy,HH:mm:ss", CultureInfo.InvariantCulture);
-        }
-
-        private static string Row(DateTime t, string label, string value)
-        {
-            return Stamp(t) + "," + label + "," + value + ",ft,G";
-        }
-
-        /// <summary>
-        /// A task made as the program makes one, over TCP/IP to the stand-in's port (the default a
-        /// new task takes from the Options).
-        /// </summary>
-        private static T NewTask<T>(ScheduleEntry entry, int port, Func<ScheduleEntry, T> make) where T : DeviceTask
-        {
-            string oldAddress = APRegistry.IPAddress;
-            int oldPort = APRegistry.IPPort;
-            T task;
-            try
-            {
-                APRegistry.IPAddress = "127.0.0.1";
-                APRegistry.IPPort = port;
-                task = make(entry);
-            }
-            finally
-            {
-                APRegistry.IPAddress = oldAddress;
-                APRegistry.IPPort = oldPort;
-            }
-            entry.Task = task;
-            entry.Name = "Station";
-            task.Connection = EConnections.TCPIP;
-            return task;
-        }
-
         /// <summary>
         /// Runs the task's action through the entry's Run Now and waits for it to be counted.
         /// </summary>
@@ -72,9 +22,7 @@ namespace AutoPoll.Tests
             ((DeviceTask)entry.Task).Action = action;
             int attempts = entry.Task.Stats.TotalAttempts;
             entry.ExecuteNow();
-            DateTime end = DateTime.Now.AddSeconds(30);
-            while (entry.Task.Stats.TotalAttempts == attempts && DateTime.Now < end)
-                Thread.Sleep(20);
+            WaitFor(() => entry.Task.Stats.TotalAttempts != attempts, 30000);
             Assert.False(entry.Error, entry.Status);
             Assert.Equal(attempts + 1, entry.Task.Stats.TotalSuccessful);
         }
@@ -84,16 +32,15 @@ namespace AutoPoll.Tests
         [InlineData("alpha")]
         public void XpertConsoleJobsRun(string front)
         {
-            var device = new Device(front, Path.Combine(dir, front));
-            device.Password = "secret";
             DateTime now = DateTime.Now;
-            string inSpan = Row(now.AddMinutes(-30), "Stage", "1.5") + "\r\n" + Row(now.AddMinutes(-10), "Stage", "1.75") + "\r\n";
-            File.WriteAllText(device.PathOf("log.csv"), Row(now.AddHours(-3), "Stage", "1.25") + "\r\n" + inSpan);
-            Listener listener = Listener.Start(device, front, 0);
-            var entry = new ScheduleEntry();
+            string[] log = { Row(now.AddHours(-3), "Stage", "1.25"), Row(now.AddMinutes(-30), "Stage", "1.5"), Row(now.AddMinutes(-10), "Stage", "1.75") };
+            string inSpan = log[1] + "\r\n" + log[2] + "\r\n";
+            Device device = StartStandIn(front, front, log);
+            device.Password = "secret";
             XpertTask task = front == "xpert"
-                ? NewTask(entry, listener.Port, s => new XpertTask(s))
-                : NewTask<XpertTask>(entry, listener.Port, s => new AlphaTask(s, EDeviceTypes.Alpha1));
+                ? NewTask(listener.Port, "Station", s => new XpertTask(s))
+                : NewTask<XpertTask>(listener.Port, "Station", s => new AlphaTask(s, EDeviceTypes.Alpha1));
+            ScheduleEntry entry = task.Schedule;
             task.RequiresLogin = true;
             task.Password = "secret";
             task.DownloadOutputFile = Path.Combine(dir, front + ".csv");
@@ -127,33 +74,28 @@ namespace AutoPoll.Tests
             finally
             {
                 entry.Stop();
-                listener.Stop();
             }
         }
 
-        private ScheduleEntry MonitorEntry(string front, Func<ScheduleEntry, MonitorTask> make, DateTime now, out Listener listener, out Device device)
+        private ScheduleEntry MonitorEntry(string front, Func<ScheduleEntry, MonitorTask> make, DateTime now, out Device device)
         {
-            device = new Device(front, Path.Combine(dir, front));
-            File.WriteAllText(device.PathOf("log.csv"),
-                Row(now.AddMinutes(-30), "M1", "1.5") + "\r\n" + Row(now.AddMinutes(-30), "M2", "12.1") + "\r\n" +
-                Row(now.AddMinutes(-20), "Power On", "0") + "\r\n" +
-                Row(now.AddMinutes(-10), "M1", "1.75") + "\r\n" + Row(now.AddMinutes(-10), "M2", "12") + "\r\n");
-            listener = Listener.Start(device, front, 0);
-            var entry = new ScheduleEntry();
-            MonitorTask task = NewTask(entry, listener.Port, make);
+            device = StartStandIn(front, front,
+                Row(now.AddMinutes(-30), "M1", "1.5"), Row(now.AddMinutes(-30), "M2", "12.1"),
+                Row(now.AddMinutes(-20), "Power On", "0"),
+                Row(now.AddMinutes(-10), "M1", "1.75"), Row(now.AddMinutes(-10), "M2", "12"));
+            MonitorTask task = NewTask(listener.Port, "Station", make);
             task.DownloadOutputFile = Path.Combine(dir, front + ".csv");
             task.IncludeHeader = true;
-            return entry;
+            return task.Schedule;
         }
 
         [Fact]
         public void RadarDownloadKeepsMeasurementsOnly()
         {
             DateTime now = DateTime.Now;
-            Listener listener;
             Device device;
             Type radar = typeof(MonitorTask).Assembly.GetType("AutoPoll.RadarTask");
-            ScheduleEntry entry = MonitorEntry("radar", s => (MonitorTask)Activator.CreateInstance(radar, s), now, out listener, out device);
+            ScheduleEntry entry = MonitorEntry("radar", s => (MonitorTask)Activator.CreateInstance(radar, s), now, out device);
             var task = (MonitorTask)entry.Task;
             task.Content = 1;
             entry.Start();
@@ -164,7 +106,6 @@ namespace AutoPoll.Tests
             finally
             {
                 entry.Stop();
-                listener.Stop();
             }
             Assert.Equal("Date,Time,Label,Value,Units,Quality\r\n" +
                 Row(now.AddMinutes(-30), "M1", "1.5") + "\r\n" + Row(now.AddMinutes(-30), "M2", "12.1") + "\r\n" +
@@ -177,9 +118,8 @@ namespace AutoPoll.Tests
         public void Satlink3GroupFormatDownloadAppendsOneRowPerTime()
         {
             DateTime now = DateTime.Now;
-            Listener listener;
             Device device;
-            ScheduleEntry entry = MonitorEntry("satlink3", s => new Satlink3Task(s), now, out listener, out device);
+            ScheduleEntry entry = MonitorEntry("satlink3", s => new Satlink3Task(s), now, out device);
             var task = (MonitorTask)entry.Task;
             task.Content = 2;
             task.GroupFormat = true;
@@ -203,7 +143,6 @@ namespace AutoPoll.Tests
             finally
             {
                 entry.Stop();
-                listener.Stop();
             }
         }
     }

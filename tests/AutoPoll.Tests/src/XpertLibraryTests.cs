@@ -17,31 +17,20 @@ namespace AutoPoll.Tests
     /// CommandLine.Login over a SerialPortIP to the stand-in's Xpert console, directly and through
     /// the redirector; and the SerialPortIP read rules the console code rests on.
     /// </summary>
-    public class XpertLibraryTests : IDisposable
+    public class XpertLibraryTests : TempDirTests
     {
-        private readonly string dir;
         private readonly Device device;
-        private readonly Listener listener;
 
         public XpertLibraryTests()
         {
-            dir = Path.Combine(Path.GetTempPath(), "XpertLibraryTests-" + Guid.NewGuid().ToString("N"));
-            device = new Device("xpert", Path.Combine(dir, "xpert")) { UserName = "op", Password = "secret" };
-            File.WriteAllLines(device.PathOf("log.csv"), new[]
-            {
+            device = StartStandIn("xpert", "xpert",
                 "01/02/2026,09:45:00,Stage,1.10,ft,G",
                 "01/02/2026,10:00:00,Stage,1.20,ft,G",
                 "01/02/2026,10:15:00,Stage,1.25,ft,G",
                 "01/02/2026,10:30:00,Stage,1.30,ft,G",
-                "01/02/2026,10:45:00,Stage,1.35,ft,G"
-            });
-            listener = Listener.Start(device, "xpert", 0);
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
+                "01/02/2026,10:45:00,Stage,1.35,ft,G");
+            device.UserName = "op";
+            device.Password = "secret";
         }
 
         /// <summary>
@@ -58,10 +47,7 @@ namespace AutoPoll.Tests
         private static void Run(Garvevex.DeviceActions.DeviceAction action, Func<bool> busy)
         {
             action.Start();
-            Stopwatch clock = Stopwatch.StartNew();
-            while (busy() && clock.ElapsedMilliseconds < 60000)
-                Thread.Sleep(50);
-            Assert.False(busy());
+            Assert.True(TestSupport.WaitFor(() => !busy(), 60000));
         }
 
         [Fact]
@@ -134,9 +120,7 @@ namespace AutoPoll.Tests
             port.Close();
             Assert.False(send.Error, send.Status);
             string stored = device.PathOf("new setup.ssf");
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!File.Exists(stored) && clock.ElapsedMilliseconds < 5000)
-                Thread.Sleep(50); // the stand-in files it as the transfer ends
+            TestSupport.WaitFor(() => File.Exists(stored), 5000); // the stand-in files it as the transfer ends
             Assert.Equal(bytes, File.ReadAllBytes(stored));
         }
 
