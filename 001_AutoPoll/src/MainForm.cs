@@ -547,19 +547,6 @@ namespace AutoPoll
             }
         }
 
-        /// <summary>
-        /// Starts the event log in the stored file (no prompt) or, with prompt, in the file chosen.
-        /// </summary>
-        public bool StartEventLog(bool prompt)
-        {
-            return EventLog.Start(prompt);
-        }
-
-        public void StopEventLog()
-        {
-            EventLog.Stop();
-        }
-
         #endregion
     }
 

@@ -68,14 +68,6 @@ namespace Garvevex.SCP
             }
         }
 
-        /// <summary>
-        /// 1K blocks of the file in the current YModem transfer.
-        /// </summary>
-        public int TotalYModemPackets
-        {
-            get { return (TotalYModemBytes + 1023) / 1024; }
-        }
-
         public int CurrentYModemPacket
         {
             get

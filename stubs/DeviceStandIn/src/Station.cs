@@ -27,7 +27,6 @@ namespace DeviceStandIn
     /// </summary>
     public class Station
     {
-        public const byte CR = 0x0d;
         public const byte ETX = 0x03;
 
         private readonly Device device;

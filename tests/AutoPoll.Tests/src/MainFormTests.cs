@@ -243,19 +243,22 @@ namespace AutoPoll.Tests
         public void EventLogFileGetsTraceLines()
         {
             string oldFile = APRegistry.DefaultEventLogFile;
+            bool oldAuto = APRegistry.AutoEventLog;
             string log = Path.Combine(dir, "events.txt");
             try
             {
                 APRegistry.DefaultEventLogFile = log;
-                Assert.True(form.StartEventLog(false));
+                APRegistry.AutoEventLog = true;
+                form.Show();
                 ContextEntry entry = form.AddEntry(new ScheduleEntry());
                 form.RunNow(entry);
                 WaitRun(entry.sched);
-                form.StopEventLog();
+                form.Shutdown();
             }
             finally
             {
                 APRegistry.DefaultEventLogFile = oldFile;
+                APRegistry.AutoEventLog = oldAuto;
             }
             string text = File.ReadAllText(log);
             Assert.Contains(" - Started event logging.", text);
