@@ -9,7 +9,7 @@ namespace AutoPoll
     /// <summary>
     /// Base of the monitor-family loggers (Radar, Bubbler, Satlink3/XLink). They are reached over
     /// the same command-line console as the Xpert, so every job is XpertTask's command-line job;
-    /// only the device type, the protocol list, the actions and the shaping of downloaded data
+    /// only the device type, the protocol list and the shaping of downloaded data
     /// differ.
     ///
     /// Download content and layout (done here, on the CSV the console sends):
@@ -39,10 +39,6 @@ namespace AutoPoll
         {
             get { return monitorProtocol; }
             set { monitorProtocol = (EProtocols)value; }
-        }
-        public override string ActionID
-        {
-            get { return ((EMonitorActions)Action).ToString(); }
         }
         /// <summary>
         /// Index into GetCmdLineDownloadContents().
@@ -95,7 +91,7 @@ namespace AutoPoll
             try
             {
                 DownloadLogUsingCommandLine(dtScheduled);
-                if (!IsCanceled)
+                if (!IsCanceled && !Error)
                     WriteContent(File.ReadAllLines(rawFile), outputFile);
             }
             finally
@@ -103,11 +99,6 @@ namespace AutoPoll
                 File.Delete(rawFile);
                 rawFile = null;
             }
-        }
-
-        protected override void ExecuteUncommonAction(DateTime dtScheduled)
-        {
-            throw new NotImplementedException(DeviceTypes.GetName(DeviceType) + " does not support the " + ActionID + " action");
         }
 
         /// <summary>

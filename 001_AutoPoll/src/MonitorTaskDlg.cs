@@ -10,7 +10,7 @@ namespace AutoPoll
     /// Dialog of the command-line loggers: Radar, Bubbler and Satlink3 entries open through their
     /// subclasses, Xpert and Alpha entries through this class itself. Adds the connection dialogs,
     /// the task's protocol list (with the Modbus settings when an Xpert task uses Modbus) and, for
-    /// a MonitorTask, the download content, the include-header option and the monitor actions.
+    /// a MonitorTask, the download content and the include-header option.
     /// </summary>
     public class MonitorTaskDlg : DeviceTaskDlg
     {
@@ -20,7 +20,7 @@ namespace AutoPoll
 
         protected XpertTask xpertTask;
         /// <summary>
-        /// Null for Xpert and Alpha tasks, which have no content, header or monitor actions.
+        /// Null for Xpert and Alpha tasks, which have no content or header.
         /// </summary>
         protected MonitorTask monitorTask;
 
@@ -87,8 +87,6 @@ namespace AutoPoll
             inhibitChangeDetect++;
             if (monitorTask != null)
             {
-                cbAction.DataSource = Enum.GetNames(typeof(EMonitorActions));
-                cbAction.Text = task.ActionID;
                 cbProtocol.DataSource = monitorTask.GetProtocols();
                 cbContent.DataSource = monitorTask.GetCmdLineDownloadContents();
                 if (monitorTask.Content < cbContent.Items.Count)
@@ -211,22 +209,7 @@ namespace AutoPoll
             if (inhibitChangeDetect > 0)
                 return;
 
-            if (cbAction.SelectedIndex > (int)EDeviceActions.Capture)
-            {
-                // A monitor-only action (EMonitorActions past Capture) transfers no file.
-                foreach (Control c in new Control[] { textLocalTimeOffset, textRemoteFile,
-                    textLocalFile, btnChangeLocalFile, cbDownloadType, textDownloadSpan, checkLimit,
-                    textOutputFile, btnChangeOutputFile, checkSeparateDateTime,
-                    checkOneFilePerDownload, textDelimiter })
-                {
-                    c.Enabled = false;
-                }
-                SetContinuous(false);
-            }
-            else
-            {
-                base.OnChangeAction(sender, e);
-            }
+            base.OnChangeAction(sender, e);
 
             bool download = cbAction.SelectedIndex == (int)EDeviceActions.DownloadLog;
             cbContent.Enabled = download;

@@ -123,8 +123,10 @@ namespace AutoPoll.Tests
             using (Form dlg = MainForm.CreateTaskDialog(s))
             {
                 Task task = s.Task;
+                string[] actions = null;
                 Func<bool> edit = delegate
                 {
+                    actions = Find<ComboBox>(dlg, "cbAction").Items.Cast<string>().ToArray();
                     Find<TextBox>(dlg, "textName").Text = "Changed";
                     Find<CheckBox>(dlg, "checkEnabled").Checked = true;
                     Find<DateTimePicker>(dlg, "dtpInterval").Value = DateTime.Today.AddHours(2);
@@ -152,6 +154,7 @@ namespace AutoPoll.Tests
                     new[] { edit }.Concat(EditIPPort(dlg, "5123", "btnOk")).Concat(new[] { ok }).ToArray()));
 
                 Assert.Same(task, s.Task);
+                Assert.Equal(Enum.GetNames(typeof(EDeviceActions)), actions);
                 Assert.Equal("Changed", s.Name);
                 Assert.True(s.Enabled);
                 Assert.Equal(TimeSpan.FromHours(2), s.Interval);

@@ -21,10 +21,11 @@ namespace AutoPoll.Tests
         {
             ((DeviceTask)entry.Task).Action = action;
             int attempts = entry.Task.Stats.TotalAttempts;
+            int successful = entry.Task.Stats.TotalSuccessful;
             entry.ExecuteNow();
             WaitFor(() => entry.Task.Stats.TotalAttempts != attempts, 30000);
             Assert.False(entry.Error, entry.Status);
-            Assert.Equal(attempts + 1, entry.Task.Stats.TotalSuccessful);
+            Assert.Equal(successful + 1, entry.Task.Stats.TotalSuccessful);
         }
 
         [Theory]
@@ -98,9 +99,18 @@ namespace AutoPoll.Tests
             ScheduleEntry entry = MonitorEntry("radar", s => (MonitorTask)Activator.CreateInstance(radar, s), now, out device);
             var task = (MonitorTask)entry.Task;
             task.Content = 1;
+            int port = PortIP(task).IPPort;
             entry.Start();
             try
             {
+                // A failed download writes no file, not even the header.
+                PortIP(task).IPPort = FreePort();
+                entry.ExecuteNow();
+                WaitFor(() => task.Stats.TotalAttempts != 0, 30000);
+                Assert.True(entry.Error);
+                Assert.False(File.Exists(task.DownloadOutputFile));
+
+                PortIP(task).IPPort = port;
                 RunNow(entry, (int)EMonitorActions.DownloadLog);
             }
             finally
