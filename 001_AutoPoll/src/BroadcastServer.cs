@@ -52,7 +52,7 @@ namespace AutoPoll
         /// <summary>
         /// List of all clients connected to the server.
         /// </summary>
-        static private ArrayList clients;
+        static private ArrayList clients = new ArrayList();
 
         /// <summary>
         /// Get/set flag that enables/disables the BroadcastServer port
@@ -131,7 +131,7 @@ namespace AutoPoll
                         {
                             // The stream gets up to 1000 ms to send pending data before the client
                             // is closed.
-                            c.GetStream().Close(1000);
+                            try { c.GetStream().Close(1000); } catch (Exception) { }
                             c.Close();
                         }
                         clients.Clear();

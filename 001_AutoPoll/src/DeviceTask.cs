@@ -602,28 +602,39 @@ namespace AutoPoll
                 serialPort.SetCommTimeouts(10, 0, 0, 1000, 0);
                 byte[] newData = new byte[1024];
 
-                do
+                try
                 {
-                    if (serialPort.KeyPressed())
+                    do
                     {
-                        int cnt;
-                        cnt = serialPort.Read(newData);
-                        if (cnt > 0)
+                        if (serialPort.KeyPressed())
                         {
-                            Trace.WriteLine(Name + ": Receiving data in capture task");
-                            // The file is reopened in append mode for each chunk. With one file
-                            // per download the name comes from the time the chunk arrives, so a
-                            // capture can spread over several files.
-                            FileStream fsCapture = new FileStream(GetOutputFileName(DateTime.Now), FileMode.Append);
-                            BinaryWriter bwCapture = new BinaryWriter(fsCapture);
-                            fsCapture.Write(newData, 0, cnt);
-                            bwCapture.Close();
-                            fsCapture.Close();
+                            int cnt;
+                            cnt = serialPort.Read(newData);
+                            if (cnt > 0)
+                            {
+                                Trace.WriteLine(Name + ": Receiving data in capture task");
+                                // The file is reopened in append mode for each chunk. With one file
+                                // per download the name comes from the time the chunk arrives, so a
+                                // capture can spread over several files.
+                                FileStream fsCapture = new FileStream(GetOutputFileName(DateTime.Now), FileMode.Append);
+                                BinaryWriter bwCapture = new BinaryWriter(fsCapture);
+                                try
+                                {
+                                    fsCapture.Write(newData, 0, cnt);
+                                }
+                                finally
+                                {
+                                    bwCapture.Close();
+                                    fsCapture.Close();
+                                }
+                            }
                         }
-                    }
-                } while (cancelSignal.WaitOne(1000, false) == false);
-
-                serialPort.Close();
+                    } while (cancelSignal.WaitOne(1000, false) == false);
+                }
+                finally
+                {
+                    serialPort.Close();
+                }
             }
         }
         protected virtual void CaptureTCPIP(DateTime dtScheduled)
@@ -653,6 +664,7 @@ namespace AutoPoll
                         {
                             // Don't allow connections from unexpected IP addresses
                             System.Diagnostics.Trace.WriteLine(Name + ": Refusing connection from unexpected IP: " + clientEndPoit.Address.ToString());
+                            captureClient.Close();
                         }
                         else
                         {
@@ -677,13 +689,15 @@ namespace AutoPoll
                 System.Diagnostics.Trace.WriteLine(Name + ": Capture server thread stopping.");
                 if (!IsCanceled) { error = true; status = ex.Message; }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (!IsCanceled) { error = true; status = ex.Message; }
             }
             finally
             {
                 // Setting the signal in every case releases MonitorForStopThread when capture ends
                 // without a Stop.
+                captureClient?.Close();
                 captureListener?.Stop();
                 captureListener = null;
                 cancelSignal.Set();

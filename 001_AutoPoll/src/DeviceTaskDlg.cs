@@ -812,8 +812,8 @@ public class DeviceTaskDlg : TaskDlg {
 		}
 		try {
 			// GetDirectoryName throws on an invalid path; the catch reports it instead of leaving
-			// the button dead.
-			sfDlg.InitialDirectory = Path.GetDirectoryName(textOutputFile.Text);
+			// the button dead. An empty box leaves the initial folder to the dialog.
+			sfDlg.InitialDirectory = textOutputFile.Text.Length > 0 ? Path.GetDirectoryName(textOutputFile.Text) : "";
 			if (sfDlg.ShowDialog(this) == DialogResult.OK) {
 				textOutputFile.Text = sfDlg.FileName;
 				// Save the chosen folder as the default for new output files.
@@ -834,9 +834,10 @@ public class DeviceTaskDlg : TaskDlg {
 		if (textOutputFile.Text.Length > 0) {
 			// Instantiate our process variable
 			try {
-				System.Diagnostics.Process addOpen = new System.Diagnostics.Process();
-				addOpen.StartInfo.FileName = textOutputFile.Text;
-				addOpen.Start();
+				using (System.Diagnostics.Process addOpen = new System.Diagnostics.Process()) {
+					addOpen.StartInfo.FileName = textOutputFile.Text;
+					addOpen.Start();
+				}
 			}
 			catch (Exception) {
 				// No guts, no glory

@@ -302,9 +302,9 @@ namespace AutoPoll
                 dlgModem.dlgSerialPort.textBaudRate.Enabled = true;
 
                 // Data bits and stop bits follow the Modbus framing chosen in dlgModbus: RTU gives
-                // 7 and Two, anything else gives 8 and One. The modem port copies whatever the
-                // direct port got.
-                dlgSerialPort.DataBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? 7 : 8;
+                // 8 and One, ASCII gives 7 and Two. The modem port copies whatever the direct port
+                // got.
+                dlgSerialPort.DataBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? 8 : 7;
                 dlgSerialPort.cbDataBits.Enabled = false;
                 dlgModem.dlgSerialPort.DataBits = dlgSerialPort.DataBits;
                 dlgModem.dlgSerialPort.cbDataBits.Enabled = false;
@@ -312,7 +312,7 @@ namespace AutoPoll
                 dlgSerialPort.cbParity.Enabled = true;
                 dlgModem.dlgSerialPort.cbParity.Enabled = true;
 
-                dlgSerialPort.StopBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? StopBits.Two : StopBits.One;
+                dlgSerialPort.StopBits = dlgModbus.Protocol == Garvevex.Modbus.EProtocols.RTU ? StopBits.One : StopBits.Two;
                 dlgSerialPort.cbStopBits.Enabled = false;
                 dlgModem.dlgSerialPort.StopBits = dlgSerialPort.StopBits;
                 dlgModem.dlgSerialPort.cbStopBits.Enabled = false;

@@ -25,7 +25,7 @@ namespace AutoPoll
         /// ASCII linefeed
         /// </summary>
         [NonSerialized] 
-        public const byte LF = 0x0d;
+        public const byte LF = 0x0a;
 
         /// <summary>
         /// ASCII end of transmission
@@ -268,9 +268,7 @@ namespace AutoPoll
             get 
             {
                 string cp;
-                // The lock is on the string itself, and assigning a new string changes which
-                // object is locked, so two threads can end up holding different locks.
-                lock (commandsToSendOnce)
+                lock (csMode)
                 {
                     cp = commandsToSendOnce;
                 }
@@ -278,7 +276,7 @@ namespace AutoPoll
             }
             set 
             {
-                lock (commandsToSendOnce)
+                lock (csMode)
                 {
                     commandsToSendOnce = value;
                 }
@@ -580,6 +578,7 @@ namespace AutoPoll
         protected bool SaveData()
         {
             status = "Saving data";
+            System.IO.FileStream fOut = null;
             try
             {
                 byte[] prefix = new byte[] { };
@@ -616,7 +615,7 @@ namespace AutoPoll
                         Trace.WriteLine("Saving report type '" + reportType + "' to " + fileName.ToString());
                         // Opened in append mode, so each report adds to the file; the file is
                         // created if it is missing.
-                        System.IO.FileStream fOut = new System.IO.FileStream(fileName, System.IO.FileMode.Append);
+                        fOut = new System.IO.FileStream(fileName, System.IO.FileMode.Append);
                         fOut.Write(prefix, 0, prefix.Length);
                         fOut.Write(buffer, dataIdx, dataLength);
 
@@ -628,8 +627,6 @@ namespace AutoPoll
                             byte[] endData = System.Text.Encoding.ASCII.GetBytes("\r\n");
                             fOut.Write(endData, 0, endData.Length);
                         }
-
-                        fOut.Close();
                     }
                 }
             }
@@ -637,6 +634,10 @@ namespace AutoPoll
             {
                 error = true;
                 status = e.Message;
+            }
+            finally
+            {
+                fOut?.Close();
             }
             return !error;
         }
@@ -707,7 +708,7 @@ namespace AutoPoll
             string cmds = "";
             // The queue is taken and cleared under the lock, so commands added while this runs
             // wait for the next pass.
-            lock (commandsToSendOnce)
+            lock (csMode)
             {
                 cmds = commandsToSendOnce;
                 commandsToSendOnce = "";
@@ -752,6 +753,7 @@ namespace AutoPoll
             string cmdForDisplay = cmd.Substring(0, Math.Min(20, cmd.Length));
             if (cmdForDisplay.Length < cmd.Length) cmdForDisplay += "...";
             cmdForDisplay = "\"" + cmdForDisplay + "\"";
+            System.IO.FileStream fOut = null;
             
             try
             {
@@ -762,7 +764,7 @@ namespace AutoPoll
                 DateTimeFormatInfo dtfi = new CultureInfo("en-US", false).DateTimeFormat;
                 string header = "<--- " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", dtfi) + " --->\r\n";
                 byte[] buf = System.Text.Encoding.ASCII.GetBytes(header);
-                System.IO.FileStream fOut = new System.IO.FileStream(CommandResponseCaptureFile, System.IO.FileMode.Append);
+                fOut = new System.IO.FileStream(CommandResponseCaptureFile, System.IO.FileMode.Append);
                 fOut.Write(buf, 0, buf.Length);
                 buf = System.Text.Encoding.ASCII.GetBytes(cmd + "\r\n");
                 fOut.Write(buf, 0, buf.Length);
@@ -810,12 +812,15 @@ namespace AutoPoll
                 else
                     status = "Processed " + cmdForDisplay;
                 fOut.Write(System.Text.Encoding.ASCII.GetBytes("\r\n"), 0, 2);
-                fOut.Close();
             }
             catch (Exception e)
             {
                 error = true;
                 status = e.Message;
+            }
+            finally
+            {
+                fOut?.Close();
             }
         }
 
@@ -839,7 +844,7 @@ namespace AutoPoll
 
                     // Wait for queued commands to arrive up to keepalive seconds 
                     string cmds = "";
-                    lock (commandsToSendOnce)
+                    lock (csMode)
                     {
                         cmds = commandsToSendOnce;
                         commandsToSendOnce = "";

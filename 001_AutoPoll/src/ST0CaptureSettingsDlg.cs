@@ -91,9 +91,11 @@ namespace AutoPoll
             // launched.
             if (path.Length > 0) try
             {
-                System.Diagnostics.Process p = new System.Diagnostics.Process();
-                p.StartInfo.FileName = path;
-                p.Start();
+                using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+                {
+                    p.StartInfo.FileName = path;
+                    p.Start();
+                }
             }
             catch (Exception)
             {

@@ -309,11 +309,13 @@ namespace AutoPoll
 		private void OnDeserializing( StreamingContext sc )
 		{
 			// Field initializers do not run during deserialization, so the events and runtime
-			// state would otherwise be null or zero.
+			// state would otherwise be null or zero. retryDelay keeps its default when an older
+			// file lacks it.
 			paused = false;
 			error = false;
 			status = "Ok";
 			dtLast = new DateTime(0);
+			retryDelay = 10;
 			stopSignal = new ManualResetEvent( false );
 			executeNowSignal = new ManualResetEvent( false );
 		}

@@ -270,9 +270,8 @@ namespace Garvevex.SDR
                 // open/create the output file...
                 try
                 {
-                    // FileMode.Append always appends or creates, whatever the append setting
-                    // holds.
-                    fCSVLogFile = new FileStream(this.outputFileName, FileMode.Append, FileAccess.Write, FileShare.Delete);
+                    // Append adds to an existing file; otherwise the file is replaced.
+                    fCSVLogFile = new FileStream(this.outputFileName, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Delete);
                 }
                 catch(Exception)
                 {
@@ -358,9 +357,8 @@ namespace Garvevex.SDR
                         }
                         throw new LogConvertException("Failed writing to CSV file: " + e.ToString());
                     }
-                    // Progress holds the index of the last processed entry, so it ends one below
-                    // totalLogLines.
-                    currentLogLine = i;
+                    // Progress holds the number of processed entries, so it ends at totalLogLines.
+                    currentLogLine = i + 1;
                 }
 
                 // save the last group line...

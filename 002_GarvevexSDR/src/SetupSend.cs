@@ -32,7 +32,7 @@ namespace Garvevex.SDR
             Packet response = new Packet();
             // The file is read whole into a single packet; a failed send leaves error set and
             // status describing it rather than throwing.
-            FileStream input = new FileStream(localFile, FileMode.Open);
+            FileStream input = new FileStream(localFile, FileMode.Open, FileAccess.Read);
             BinaryReader reader = new BinaryReader(input);
 
             byte[] data = new byte[input.Length];

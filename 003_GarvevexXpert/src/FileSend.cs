@@ -51,9 +51,8 @@ namespace Garvevex.Xpert
 
         protected override void SendFile()
         {
-            // This local session replaces the field for this method, so Cancel sets the flag on a
-            // different CommandLine and does not stop the wait for "Ready to receive".
-            var cl = new CommandLine(port);
+            // A fresh session in the field, so Cancel stops the wait for "Ready to receive".
+            cl = new CommandLine(port);
             if (cl.Command("YMODEM", "Ready to receive"))
             {
                 if (!cancel)

@@ -105,13 +105,14 @@ namespace Garvevex.Xpert
                         // only write up to the last complete line
                         int nLength = binaryBuffer.Length;
                         // Trims the length back to just after the last CR LF, so a cut-off final
-                        // row is not written. If the buffer has no CR LF, nLength ends at 1 and
-                        // one byte is written.
+                        // row is not written. If the buffer has no CR LF, nothing is written.
                         for (; nLength > 1; nLength--)
                         {
                             if (binaryBuffer[nLength - 2] == 13 && binaryBuffer[nLength - 1] == 10)
                                 break;
                         }
+                        if (nLength < 2)
+                            nLength = 0;
 
                         // Turns the first comma of each line into a space, which joins the date
                         // and time columns. The scan starts at index 1, so a comma in byte 0 is
@@ -146,16 +147,16 @@ namespace Garvevex.Xpert
 
                         fileWriter.Close();
                     }
+                }
 
-                    // delete the temp file
-                    try
-                    {
-                        File.Delete(strTemp);
-                    }
-                    catch
-                    {
-                        Trace.WriteLine("Failed deleting temp file: " + strTemp);
-                    }
+                // delete the temp file, also after a cancel
+                try
+                {
+                    File.Delete(strTemp);
+                }
+                catch
+                {
+                    Trace.WriteLine("Failed deleting temp file: " + strTemp);
                 }
 
                 ymod = null;

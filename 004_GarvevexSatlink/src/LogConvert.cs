@@ -267,7 +267,7 @@ namespace Garvevex.Satlink
 					}
 
 					// increment current pos
-					currentLogLine = i;
+					currentLogLine = i + 1;
 				}
 			}
 

@@ -106,9 +106,8 @@ namespace Garvevex.Satlink
 
 			sb.Append(String.Format("{0}:{1}:{2},", dt.Hour.ToString("00"), dt.Minute.ToString("00"), dt.Second.ToString("00")));			
 			sb.Append(this.label + ",");
-			// The float is formatted with the current culture, so a culture that uses a decimal
-			// comma would add an extra column.
-			sb.Append(this.value.ToString() + ",");
+			// The invariant culture keeps the decimal point, so a decimal comma never adds a column.
+			sb.Append(this.value.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",");
 
 			if (this.quality == 0x01)
 				sb.Append("Good");

@@ -66,7 +66,7 @@ namespace Garvevex.Satlink
 				{				
 
 					// open our resource
-					FileStream file = new FileStream(localFile, FileMode.Open);
+					FileStream file = new FileStream(localFile, FileMode.Open, FileAccess.Read);
 					BinaryReader binaryReader = new BinaryReader(file);		
 
 					// where it can be put into an array

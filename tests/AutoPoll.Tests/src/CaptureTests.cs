@@ -158,6 +158,25 @@ namespace AutoPoll.Tests
         }
 
         [Fact]
+        public void CaptureThatCannotWriteItsFileFailsTheRunAndClosesTheStation()
+        {
+            ScheduleEntry entry = NewCaptureEntry(false);
+            ((XpertTask)entry.Task).DownloadOutputFile = Path.Combine(PathOf("missing"), "selftimed.txt");
+            entry.Start();
+            try
+            {
+                DateTime start = DateTime.Now;
+                Send(Station.Raw(Ascii("A,1\r\n"), true), true);
+                Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(10), "The station was left connected");
+                Assert.True(TestSupport.WaitFor(() => entry.Task.Stats.TotalFailed == 1, 5000), entry.Task.Status);
+            }
+            finally
+            {
+                StopAndWait(entry);
+            }
+        }
+
+        [Fact]
         public void ST0ReportsLandInTheirFiles()
         {
             ScheduleEntry entry = NewCaptureEntry(true);

@@ -131,7 +131,11 @@ namespace AutoPoll.Tests
                     Find<CheckBox>(dlg, "checkEnabled").Checked = true;
                     Find<DateTimePicker>(dlg, "dtpInterval").Value = DateTime.Today.AddHours(2);
                     if (task is SDRTask)
+                    {
                         Find<TextBox>(dlg, "textRightDigits").Text = "3";
+                        // Modbus with its default RTU framing: 8 data bits, 1 stop bit.
+                        Find<ComboBox>(dlg, "cbProtocol").SelectedIndex = (int)Garvevex.SDR.EProtocols.Modbus;
+                    }
                     if (task is SatlinkTask)
                     {
                         Find<CheckBox>(dlg, "checkRequiresLogin").Checked = true;
@@ -162,7 +166,12 @@ namespace AutoPoll.Tests
                 Assert.Equal(EConnections.TCPIP, dt.Connection);
                 Assert.Equal(5123, IPPortOf(task));
                 if (task is SDRTask)
+                {
                     Assert.Equal(3, ((SDRTask)task).RightDigits);
+                    var port = (SerialPort)typeof(DeviceTask).GetField("port", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(task);
+                    Assert.Equal(8, port.Settings.ByteSize);
+                    Assert.Equal(StopBits.One, port.Settings.StopBits);
+                }
                 if (task is SatlinkTask)
                     Assert.Equal("pw", dt.Password);
                 if (task is SatlinkTask)

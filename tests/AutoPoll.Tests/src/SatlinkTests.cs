@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using DeviceStandIn;
 using Xunit;
@@ -50,7 +51,17 @@ namespace AutoPoll.Tests
             task.DownloadType = EDownloadTypes.RecentSpan;
             task.DownloadSpan = TimeSpan.FromHours(2);
 
-            Execute(task, now);
+            // Values keep the decimal point under a culture that writes a decimal comma.
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Execute(task, now);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
 
             Assert.False(task.Error, task.Status);
             Assert.Equal("OK", task.Status);

@@ -186,6 +186,8 @@ namespace AutoPoll.Tests
         public void LogConvert_SkipsErasedEntriesAndFailsOnUnknownTypes()
         {
             byte[] erased = Enumerable.Repeat((byte)0xFF, 32).ToArray();
+            // Append is off, so the second conversion replaces the first one's file.
+            Convert(Entry(86400, (ushort)ELogEntryTypes.STAGE, 1.5f));
             LogConvert ok = Convert(erased, Entry(86400, (ushort)ELogEntryTypes.STAGE, 1.5f), new byte[32]);
             Assert.False(ok.Error, ok.ErrorDescription);
             Assert.Equal(new[] { "01/02/1970,00:00:00,STAGE,1.50,ft,Good" }, File.ReadAllLines(ok.OutputFileName));
