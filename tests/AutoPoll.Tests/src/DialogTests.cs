@@ -168,7 +168,7 @@ namespace AutoPoll.Tests
                 if (task is SDRTask)
                 {
                     Assert.Equal(3, ((SDRTask)task).RightDigits);
-                    var port = (SerialPort)typeof(DeviceTask).GetField("port", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(task);
+                    SerialPort port = TestSupport.Port(task, "port");
                     Assert.Equal(8, port.Settings.ByteSize);
                     Assert.Equal(StopBits.One, port.Settings.StopBits);
                 }

@@ -100,7 +100,15 @@ namespace AutoPoll.Tests
         /// </summary>
         public static SerialPortIP PortIP(Task task)
         {
-            return (SerialPortIP)typeof(DeviceTask).GetField("portIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
+            return (SerialPortIP)Port(task, "portIP");
+        }
+
+        /// <summary>
+        /// One of DeviceTask's protected internal ports (port, portIP, portModem) by field name.
+        /// </summary>
+        public static SerialPort Port(Task task, string field)
+        {
+            return (SerialPort)typeof(DeviceTask).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
         }
 
         /// <summary>
