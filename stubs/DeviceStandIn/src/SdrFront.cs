@@ -3,7 +3,7 @@
 // GarvevexSCP/src/Packet.cs) from its data folder: log.csv (the readings it logs), setup.txt (its
 // setup) and lastlog.txt (the time of the last entry a real since-last download sent).
 // The log goes out by YModem as SDR log entries (layout at the top of
-// 002_GarvevexSDR/src/LogEntry.cs); a reading's label names its entry type (an ELogEntryTypes
+// GarvevexSDR/src/LogEntry.cs); a reading's label names its entry type (an ELogEntryTypes
 // member, case ignored, e.g. "STAGE" or "Battery_Voltage"); readings with other labels are not
 // logged. A reading's value NaN is an entry with no reading.
 // Setup rule: a setup written with SDR_SETUP_WRITE_LENGTH is stored only when it is not empty and

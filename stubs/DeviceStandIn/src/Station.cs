@@ -2,7 +2,7 @@
 // AutoPoll's capture port and sends either raw data (optionally led by the Telnet IAC WILL ECHO
 // bytes FF FB 03 a web redirector sends) or one ST0 report, then answers the server's "!" commands.
 //
-// The ST0 report follows the frame AutoPoll's ST0 reads (001_AutoPoll/src/ST0.cs):
+// The ST0 report follows the frame AutoPoll's ST0 reads (AutoPoll/src/ST0.cs):
 //   [session '0'|'1'][' '][station name][CR][report type][CR][data][ETX][CRC: 3 chars]
 // The CRC is Garvevex.SCP.CRC16 started at 0 over every byte up to and including ETX, then over
 // the server password's characters; it is sent as 3 pseudobinary characters, 6 bits each, high
