@@ -658,21 +658,21 @@ namespace AutoPoll
                     captureClient = captureListener.AcceptTcpClient();
                     if (captureClient != null)
                     {
-                        IPEndPoint clientEndPoit = (IPEndPoint)captureClient.Client.RemoteEndPoint;
+                        IPEndPoint clientEndPoint = (IPEndPoint)captureClient.Client.RemoteEndPoint;
                         IPAddress ipaddr = System.Net.IPAddress.Parse(portIP.IPAddress);
-                        if (ipaddr.ToString() != "0.0.0.0" && clientEndPoit.Address.ToString() != ipaddr.ToString())
+                        if (ipaddr.ToString() != "0.0.0.0" && clientEndPoint.Address.ToString() != ipaddr.ToString())
                         {
                             // Don't allow connections from unexpected IP addresses
-                            System.Diagnostics.Trace.WriteLine(Name + ": Refusing connection from unexpected IP: " + clientEndPoit.Address.ToString());
+                            System.Diagnostics.Trace.WriteLine(Name + ": Refusing connection from unexpected IP: " + clientEndPoint.Address.ToString());
                             captureClient.Close();
                         }
                         else
                         {
-                            System.Diagnostics.Trace.WriteLine(Name + ": Connecting to capture source: " + clientEndPoit.Address.ToString());
+                            System.Diagnostics.Trace.WriteLine(Name + ": Connecting to capture source: " + clientEndPoint.Address.ToString());
                             // A good connection clears the error left by an earlier one, so the
                             // status shows the capture again.
                             error = false;
-                            status = "Capturing from " + clientEndPoit.Address.ToString();
+                            status = "Capturing from " + clientEndPoint.Address.ToString();
 
                             // We are now connected to a client. Do what we came here to do.
                             CaptureFromClient(captureClient);
@@ -748,8 +748,7 @@ namespace AutoPoll
                 fsCapture.Close();
             }
 
-            IPEndPoint clientEndPoit = (IPEndPoint)captureClient.Client.RemoteEndPoint;
-            System.Diagnostics.Trace.WriteLine(Name + ": Disconnecting from capture source: " + clientEndPoit.ToString());
+            System.Diagnostics.Trace.WriteLine(Name + ": Disconnecting from capture source: " + captureClient.Client.RemoteEndPoint.ToString());
         }   // CaptureFromClient(TcpClient captureClient)
         /// <summary>
         /// Only TCP capture blocks in calls that must be broken from another thread. For serial

@@ -776,9 +776,9 @@ public class DeviceTaskDlg : TaskDlg {
 		if (textLocalFile.Text.Length > 0) {
 			// Instantiate our process variable
 			try {
-				System.Diagnostics.Process addOpen = new System.Diagnostics.Process();
-				addOpen.StartInfo.FileName = textLocalFile.Text;
-				addOpen.Start();
+				System.Diagnostics.Process process = new System.Diagnostics.Process();
+				process.StartInfo.FileName = textLocalFile.Text;
+				process.Start();
 			}
 			catch (Exception) {
 				// No guts, no glory
@@ -834,9 +834,9 @@ public class DeviceTaskDlg : TaskDlg {
 		if (textOutputFile.Text.Length > 0) {
 			// Instantiate our process variable
 			try {
-				using (System.Diagnostics.Process addOpen = new System.Diagnostics.Process()) {
-					addOpen.StartInfo.FileName = textOutputFile.Text;
-					addOpen.Start();
+				using (System.Diagnostics.Process process = new System.Diagnostics.Process()) {
+					process.StartInfo.FileName = textOutputFile.Text;
+					process.Start();
 				}
 			}
 			catch (Exception) {

@@ -6,7 +6,7 @@ namespace AutoPoll
 {
 	public class MyTextWriterTraceListener: TextWriterTraceListener
 	{
-		public MyTextWriterTraceListener(Stream filename): base(filename) 
+		public MyTextWriterTraceListener(Stream stream): base(stream) 
 		{
 		}
 

@@ -412,36 +412,36 @@ namespace AutoPoll
 
 			if (!error)
 			{
-				Garvevex.SDR.TimeSync download = new Garvevex.SDR.TimeSync(scpPort);
+				Garvevex.SDR.TimeSync sync = new Garvevex.SDR.TimeSync(scpPort);
 		
 				status = "Connected.";
 				// localTimeOffset is in minutes. For example, a value of -60 gives an offset of -1
 				// hour.
-				download.LocalTimeOffset = new TimeSpan(0, this.localTimeOffset, 0);
-				download.Start();
+				sync.LocalTimeOffset = new TimeSpan(0, this.localTimeOffset, 0);
+				sync.Start();
 		
-				while (download.IsSyncing)
+				while (sync.IsSyncing)
 				{
 					if (cancelSignal.WaitOne(0, false))
 					{
 						status = "Cancelling...";
-						download.Cancel();
-						while (download.IsSyncing)
+						sync.Cancel();
+						while (sync.IsSyncing)
 						{
 							Thread.Sleep(100);
 						}
 					}
 					else
 					{
-						status = download.Status;
+						status = sync.Status;
 						Thread.Sleep(100);
 					}
 				}
 		
-				if (download.Error)
+				if (sync.Error)
 				{
 					error = true;
-					status = download.Status;
+					status = sync.Status;
 					Trace.WriteLine(Name + ": Ending FAILED sync attempt. Status...");
 					Trace.Indent();
 					Trace.Write(status + "\r\n");

@@ -377,13 +377,13 @@ namespace AutoPoll
                         {
                             // True when there is any reason to log in: commands to send, or a
                             // keep-alive window.
-                            bool noBufferedData =
+                            bool loginNeeded =
                                 commandsToSendEveryTime.Length > 0 ||
                                 commandsToSendOnce.Length > 0 ||
                                 (keepAlive && keepAliveSecs > 0) ||
                                 keepAliveSecsOverride > 0;
 
-                            if (noBufferedData && !Task.IsCanceled)
+                            if (loginNeeded && !Task.IsCanceled)
                             {
                                 // Login needs a report saved with no error first, and no cancel.
                                 if (Login()) // On login success the server is in command mode

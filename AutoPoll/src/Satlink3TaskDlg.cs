@@ -116,10 +116,10 @@ namespace AutoPoll
             // is not Garvevex or group format is checked.
             bool asciiMode = (cbProtocol.Text == EProtocols.Garvevex.ToString());
             bool downloadLogs = (cbAction.Text == EDeviceActions.DownloadLog.ToString());
-            bool single = checkGroupFormat.Checked;
+            bool groupFormat = checkGroupFormat.Checked;
 
             checkIncludeHeader.Enabled = downloadLogs &&
-                ((asciiMode == false) || (single == true));
+                ((asciiMode == false) || (groupFormat == true));
         }
 
         protected override void OnChangeAction(object sender, EventArgs e)

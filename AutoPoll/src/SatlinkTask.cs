@@ -343,8 +343,7 @@ namespace AutoPoll
 		}
 
 		/// <summary>
-		/// This uploads localFile to the logger; the SetupSend object is held in a variable named
-		/// getter.
+		/// This uploads localFile to the logger.
 		/// </summary>
 		void SendSetupUsingSCP()
 		{
@@ -368,33 +367,33 @@ namespace AutoPoll
 
 			if (!error)
 			{
-				var getter = new SetupSend(scpPort);
+				var upload = new SetupSend(scpPort);
 
 				status = "Connected.";
-				getter.LocalFile = localFile;
-				getter.Start();
+				upload.LocalFile = localFile;
+				upload.Start();
 
-				while (getter.IsSending)
+				while (upload.IsSending)
 				{
 					if (cancelSignal.WaitOne(0, false))
 					{
 						status = "Cancelling...";
-						getter.Cancel();
+						upload.Cancel();
 						//Don't return, poll 'til it quits
-						while (getter.IsSending)
+						while (upload.IsSending)
 							System.Threading.Thread.Sleep(100);
 					}
 					else
 					{
-						status = getter.Status;
+						status = upload.Status;
 						System.Threading.Thread.Sleep(100);
 					}
 				}
 
-				if (getter.Error)
+				if (upload.Error)
 				{
 					error = true;
-					status = getter.Status;
+					status = upload.Status;
 					Trace.WriteLine(Name + ": Ending FAILED setup send attempt. Status...");
 					Trace.Indent();
 					Trace.Write(status + "\r\n");

@@ -211,27 +211,27 @@ namespace AutoPoll
             // earlier lock.
             if (cbProtocol.SelectedIndex == (int)EProtocols.SCP)
             {
-                Garvevex.SCP.SatlinkDirectSettings a = new Garvevex.SCP.SatlinkDirectSettings();
-                Garvevex.SCP.SatlinkModemSettings b = new Garvevex.SCP.SatlinkModemSettings();
+                Garvevex.SCP.SatlinkDirectSettings direct = new Garvevex.SCP.SatlinkDirectSettings();
+                Garvevex.SCP.SatlinkModemSettings modem = new Garvevex.SCP.SatlinkModemSettings();
 
-                dlgSerialPort.BaudRate = a.BasicSettings.BaudRate;
+                dlgSerialPort.BaudRate = direct.BasicSettings.BaudRate;
                 dlgSerialPort.textBaudRate.Enabled = false;
-                dlgModem.dlgSerialPort.BaudRate = b.BasicSettings.BaudRate;
+                dlgModem.dlgSerialPort.BaudRate = modem.BasicSettings.BaudRate;
                 dlgModem.dlgSerialPort.textBaudRate.Enabled = false;
 
-                dlgSerialPort.DataBits = a.BasicSettings.ByteSize;
+                dlgSerialPort.DataBits = direct.BasicSettings.ByteSize;
                 dlgSerialPort.cbDataBits.Enabled = false;
-                dlgModem.dlgSerialPort.DataBits = b.BasicSettings.ByteSize;
+                dlgModem.dlgSerialPort.DataBits = modem.BasicSettings.ByteSize;
                 dlgModem.dlgSerialPort.cbDataBits.Enabled = false;
 
-                dlgSerialPort.Parity = a.BasicSettings.Parity;
+                dlgSerialPort.Parity = direct.BasicSettings.Parity;
                 dlgSerialPort.cbParity.Enabled = false;
-                dlgModem.dlgSerialPort.Parity = b.BasicSettings.Parity;
+                dlgModem.dlgSerialPort.Parity = modem.BasicSettings.Parity;
                 dlgModem.dlgSerialPort.cbParity.Enabled = false;
 
-                dlgSerialPort.StopBits = a.BasicSettings.StopBits;
+                dlgSerialPort.StopBits = direct.BasicSettings.StopBits;
                 dlgSerialPort.cbStopBits.Enabled = false;
-                dlgModem.dlgSerialPort.StopBits = b.BasicSettings.StopBits;
+                dlgModem.dlgSerialPort.StopBits = modem.BasicSettings.StopBits;
                 dlgModem.dlgSerialPort.cbStopBits.Enabled = false;
 
                 dlgSerialPort.FlowControl = FlowControl.None;

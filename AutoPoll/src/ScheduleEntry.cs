@@ -293,10 +293,8 @@ namespace AutoPoll
 				// Boundaries count from DateTime tick 0. With a 4 h interval and a 0:50:23 offset,
 				// 09:00 gives 12:50:23, and 08:50:23 also gives 12:50:23, since the result must be
 				// later. Only intervals that divide 24 h fall at the same clock times each day.
-				long divid = ( dtStart.Ticks + tsInterval.Ticks - tsOffset.Ticks ) / tsInterval.Ticks;
-				long multid = divid * tsInterval.Ticks;
-				long addd = multid + tsOffset.Ticks;
-				dtAdjusted = new DateTime( addd );
+				long intervals = ( dtStart.Ticks + tsInterval.Ticks - tsOffset.Ticks ) / tsInterval.Ticks;
+				dtAdjusted = new DateTime( intervals * tsInterval.Ticks + tsOffset.Ticks );
 			}
 			else
 				dtAdjusted = dtStart;

@@ -189,22 +189,22 @@ namespace Garvevex.Satlink
 		// run our conversion from the input file to the output file
 		protected void Convert()
 		{
-			FileStream inputSteam = null;
+			FileStream inputStream = null;
 			BinaryReader inputBinStream = null;
 			FileStream outputStream = null;
-			StreamWriter outputBinStream = null;
+			StreamWriter csvWriter = null;
 
 			try 
 			{
 				// open our input file resource
-				inputSteam = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
+				inputStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
 			} 
 			catch (Exception e)
 			{
 				throw new LogConvertException("Failed opening binary log file: " + e.ToString());
 			}
 
-			inputBinStream = new BinaryReader(inputSteam);
+			inputBinStream = new BinaryReader(inputStream);
 			
 			try
 			{
@@ -218,13 +218,13 @@ namespace Garvevex.Satlink
 				throw new LogConvertException("Failed creating CSV file (the file may be in use.)");
 			}
 
-			outputBinStream = new StreamWriter(outputStream);
+			csvWriter = new StreamWriter(outputStream);
 
 			// check file size to be sure we have data to convert
-			if (inputSteam.Length > 0)
+			if (inputStream.Length > 0)
 			{
 				// set total log lines variable
-				totalLogLines = (int)inputSteam.Length / LogEntry.SizeOfLogEntry;
+				totalLogLines = (int)inputStream.Length / LogEntry.SizeOfLogEntry;
 
 				for (int i = 0; i < totalLogLines; i++) 
 				{
@@ -238,17 +238,15 @@ namespace Garvevex.Satlink
 
 					// read file entry from our input
 					LogEntry newEntry;
-					byte[] logData;
 
 					try 
 					{
-						logData = inputBinStream.ReadBytes(LogEntry.SizeOfLogEntry);
-						newEntry = new LogEntry(logData);
+						newEntry = new LogEntry(inputBinStream.ReadBytes(LogEntry.SizeOfLogEntry));
 					}
 					catch (ApplicationException e) 
 					{
 						inputBinStream.Close();
-						outputBinStream.Close();
+						csvWriter.Close();
 
 						throw new LogConvertException(String.Format("Error in log conversion: {0}", e.ToString()));
 					}
@@ -256,12 +254,12 @@ namespace Garvevex.Satlink
 					// write it to our output
 					try 
 					{
-						outputBinStream.WriteLine(newEntry.ToCSV(separateDateTime));
+						csvWriter.WriteLine(newEntry.ToCSV(separateDateTime));
 					}
 					catch (Exception e)
 					{
 						inputBinStream.Close();
-						outputBinStream.Close();
+						csvWriter.Close();
 
 						throw new LogConvertException("Failed writing to CSV file: " + e.ToString());
 					}
@@ -273,7 +271,7 @@ namespace Garvevex.Satlink
 
 			// close our handles
 			inputBinStream.Close();
-			outputBinStream.Close();
+			csvWriter.Close();
 		}
 
 		public LogConvert()
