@@ -692,8 +692,8 @@ public class DeviceTaskDlg : TaskDlg {
 			  + ".csv";
 			string txtDefaultOut = APRegistry.DefaultDownloadDir + DeviceTypes.GetName(task.DeviceType)
 			  + ".txt";
-			// Index 4 is taken as Capture; this relies on the enum order of EDeviceActions.
-			if (cbAction.SelectedIndex == 4) {
+			// Capture is taken by its index; this relies on the enum order of EDeviceActions.
+			if (cbAction.SelectedIndex == (int)EDeviceActions.Capture) {
 				// capture action is selected, choose default .txt
 				if (textOutputFile.Text == csvDefaultOut) {
 					textOutputFile.Text = txtDefaultOut;
@@ -796,7 +796,7 @@ public class DeviceTaskDlg : TaskDlg {
 	#region Output File Controls
 
 	protected virtual void OnBtnOutputFile(object sender, EventArgs e) {
-		if (cbAction.SelectedIndex == 4) {
+		if (cbAction.SelectedIndex == (int)EDeviceActions.Capture) {
 			// The Capture action is selected, assume a txt file for output.
 			sfDlg.FileName = textOutputFile.Text;
 			sfDlg.DefaultExt = "txt";

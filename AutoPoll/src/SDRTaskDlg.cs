@@ -141,12 +141,12 @@ namespace AutoPoll
             dlgModem.InitStrings = APRegistry.InitStrings;
             dlgModem.InitString = sdrTask.portModem.InitString;
             dlgModem.UseInitString = sdrTask.portModem.UseInitString;
-            dlgModem.dlgSerialPort.PortName = ((SerialPort)sdrTask.portModem).PortName;  // Cast to base for clarity
-            dlgModem.dlgSerialPort.BaudRate = ((SerialPort)sdrTask.portModem).Settings.BaudRate;
-            dlgModem.dlgSerialPort.DataBits = ((SerialPort)sdrTask.portModem).Settings.ByteSize;
-            dlgModem.dlgSerialPort.Parity = ((SerialPort)sdrTask.portModem).Settings.Parity;
-            dlgModem.dlgSerialPort.StopBits = ((SerialPort)sdrTask.portModem).Settings.StopBits;
-            dlgModem.dlgSerialPort.FlowControl = ((SerialPort)sdrTask.portModem).DetailedSettings.FlowControl;
+            dlgModem.dlgSerialPort.PortName = sdrTask.portModem.PortName;
+            dlgModem.dlgSerialPort.BaudRate = sdrTask.portModem.Settings.BaudRate;
+            dlgModem.dlgSerialPort.DataBits = sdrTask.portModem.Settings.ByteSize;
+            dlgModem.dlgSerialPort.Parity = sdrTask.portModem.Settings.Parity;
+            dlgModem.dlgSerialPort.StopBits = sdrTask.portModem.Settings.StopBits;
+            dlgModem.dlgSerialPort.FlowControl = sdrTask.portModem.DetailedSettings.FlowControl;
         }
 
         private void InitializeProtocolDialogs()
@@ -210,10 +210,10 @@ namespace AutoPoll
             switch (cbConnection.SelectedIndex)
             {
                 case (int)EConnections.Direct:
-                    ((Form)dlgSerialPort).ShowDialog();
+                    dlgSerialPort.ShowDialog();
                     break;
                 case (int)EConnections.Modem:
-                    ((Form)dlgModem).ShowDialog();
+                    dlgModem.ShowDialog();
                     break;
                 case (int)EConnections.Redirector:
                     if (dlgRedirector.ShowDialog() == DialogResult.OK)
@@ -224,7 +224,7 @@ namespace AutoPoll
                     }
                     break;
                 case (int)EConnections.TCPIP:
-                    if (((Form)dlgSerialPortIP).ShowDialog() == DialogResult.OK)
+                    if (dlgSerialPortIP.ShowDialog() == DialogResult.OK)
                     {
                         APRegistry.IPAddress = dlgSerialPortIP.IPAddress;
                         APRegistry.IPPort    = dlgSerialPortIP.IPPort;
@@ -271,24 +271,24 @@ namespace AutoPoll
                 SDRDirectSettings direct = new SDRDirectSettings();
                 SDRModemSettings modem = new SDRModemSettings();
 
-                dlgSerialPort.BaudRate = ((DetailedPortSettings)direct).BasicSettings.BaudRate;
+                dlgSerialPort.BaudRate = direct.BasicSettings.BaudRate;
                 dlgSerialPort.textBaudRate.Enabled = false;
-                dlgModem.dlgSerialPort.BaudRate = ((DetailedPortSettings)modem).BasicSettings.BaudRate;
+                dlgModem.dlgSerialPort.BaudRate = modem.BasicSettings.BaudRate;
                 dlgModem.dlgSerialPort.textBaudRate.Enabled = false;
 
-                dlgSerialPort.DataBits = ((DetailedPortSettings)direct).BasicSettings.ByteSize;
+                dlgSerialPort.DataBits = direct.BasicSettings.ByteSize;
                 dlgSerialPort.cbDataBits.Enabled = false;
-                dlgModem.dlgSerialPort.DataBits = ((DetailedPortSettings)modem).BasicSettings.ByteSize;
+                dlgModem.dlgSerialPort.DataBits = modem.BasicSettings.ByteSize;
                 dlgModem.dlgSerialPort.cbDataBits.Enabled = false;
 
-                dlgSerialPort.Parity = ((DetailedPortSettings)direct).BasicSettings.Parity;
+                dlgSerialPort.Parity = direct.BasicSettings.Parity;
                 dlgSerialPort.cbParity.Enabled = false;
-                dlgModem.dlgSerialPort.Parity = ((DetailedPortSettings)modem).BasicSettings.Parity;
+                dlgModem.dlgSerialPort.Parity = modem.BasicSettings.Parity;
                 dlgModem.dlgSerialPort.cbParity.Enabled = false;
 
-                dlgSerialPort.StopBits = ((DetailedPortSettings)direct).BasicSettings.StopBits;
+                dlgSerialPort.StopBits = direct.BasicSettings.StopBits;
                 dlgSerialPort.cbStopBits.Enabled = false;
-                dlgModem.dlgSerialPort.StopBits = ((DetailedPortSettings)modem).BasicSettings.StopBits;
+                dlgModem.dlgSerialPort.StopBits = modem.BasicSettings.StopBits;
                 dlgModem.dlgSerialPort.cbStopBits.Enabled = false;
 
                 dlgSerialPort.FlowControl = FlowControl.None;
@@ -334,12 +334,12 @@ namespace AutoPoll
             {
                 if (cbConnection.SelectedIndex == (int)EConnections.Direct)
                 {
-                    if (((Form)dlgModbus).ShowDialog() == DialogResult.OK)
+                    if (dlgModbus.ShowDialog() == DialogResult.OK)
                         XferModbusSettings(dlgModbus);
                 }
                 else
                 {
-                    if (((Form)dlgModbusVCom).ShowDialog() == DialogResult.OK)
+                    if (dlgModbusVCom.ShowDialog() == DialogResult.OK)
                         XferModbusSettings(dlgModbusVCom);
                 }
             }
@@ -426,13 +426,13 @@ namespace AutoPoll
             sdrTask.portModem.InitString = dlgModem.InitString;
             APRegistry.InitStrings = dlgModem.InitStrings;
             sdrTask.portModem.UseInitString = dlgModem.UseInitString;
-            ((SerialPort)sdrTask.portModem).PortName = dlgModem.dlgSerialPort.PortName;       // Cast to base for clarity
+            sdrTask.portModem.PortName = dlgModem.dlgSerialPort.PortName;
             APRegistry.ModemPortName = dlgModem.dlgSerialPort.PortName;
-            ((SerialPort)sdrTask.portModem).Settings.BaudRate = dlgModem.dlgSerialPort.BaudRate;
-            ((SerialPort)sdrTask.portModem).Settings.ByteSize = (byte)dlgModem.dlgSerialPort.DataBits;
-            ((SerialPort)sdrTask.portModem).Settings.Parity = dlgModem.dlgSerialPort.Parity;
-            ((SerialPort)sdrTask.portModem).Settings.StopBits = dlgModem.dlgSerialPort.StopBits;
-            ((SerialPort)sdrTask.portModem).DetailedSettings.FlowControl = dlgModem.dlgSerialPort.FlowControl;
+            sdrTask.portModem.Settings.BaudRate = dlgModem.dlgSerialPort.BaudRate;
+            sdrTask.portModem.Settings.ByteSize = (byte)dlgModem.dlgSerialPort.DataBits;
+            sdrTask.portModem.Settings.Parity = dlgModem.dlgSerialPort.Parity;
+            sdrTask.portModem.Settings.StopBits = dlgModem.dlgSerialPort.StopBits;
+            sdrTask.portModem.DetailedSettings.FlowControl = dlgModem.dlgSerialPort.FlowControl;
 
             // For Modbus over anything but a direct serial port, the RTS delays and the DSR/CTS
             // waits are cleared. Whatever is in dlgModbus is ignored in that case.

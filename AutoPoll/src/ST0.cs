@@ -663,7 +663,7 @@ namespace AutoPoll
                 if (i > 0)
                 {
                     // The reply must end in ETX; a lone ETX counts as success.
-                    if (buffer[i - 1] == 0x03)
+                    if (buffer[i - 1] == ETX)
                     {
                         if (i == 1)
                             success = true;
@@ -786,7 +786,7 @@ namespace AutoPoll
                     status = "Receiving response";
                     // Only the bytes read this time are searched, so stale bytes in the buffer are
                     // never matched.
-                    stopIdx = Array.IndexOf<byte>(buffer, (byte)0x03, 0, numBytes);
+                    stopIdx = Array.IndexOf<byte>(buffer, ETX, 0, numBytes);
 
                     // If we see an etx, trim anything past the etx
                     if (stopIdx >= 0 && stopIdx < numBytes)

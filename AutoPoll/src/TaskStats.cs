@@ -62,7 +62,7 @@ namespace AutoPoll
 		public int AvgBytesTransferred
 		{
 			// Integer division truncates: 10 bytes over 3 attempts gives 3.
-			get { if (totalAttempts > 0) return (int)(bytesTransferred / totalAttempts); else return 0; }
+			get { if (totalAttempts > 0) return bytesTransferred / totalAttempts; else return 0; }
 		}
 
 		/// <summary>

@@ -123,7 +123,7 @@ namespace Garvevex.Modbus
                 b = readExact(1);
                 if (b == null)
                     return null;
-            } while (b[0] != (byte)':');
+            } while (b[0] != ':');
 
             var text = new StringBuilder();
             while (true)
@@ -131,7 +131,7 @@ namespace Garvevex.Modbus
                 b = readExact(1);
                 if (b == null)
                     throw new ModbusException(0, "Incomplete frame");
-                if (b[0] == (byte)'\n')
+                if (b[0] == '\n')
                     break;
                 if (text.Length > 2 * 260 + 2)
                     throw new ModbusException(0, "Frame too long");

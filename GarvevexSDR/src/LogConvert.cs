@@ -298,8 +298,7 @@ namespace Garvevex.SDR
                     LogEntry entry;
                     try
                     {
-                        byte[] readByte = reader.ReadBytes(LogEntry.SizeOfLogEntry);
-                        entry = new LogEntry(readByte, RightDigits);
+                        entry = new LogEntry(reader.ReadBytes(LogEntry.SizeOfLogEntry), RightDigits);
                     }
                     catch(ApplicationException e)
                     {

@@ -69,7 +69,7 @@ namespace Garvevex.Satlink
 				value = BitConverter.ToSingle(valueByteArray, 0);
 
 				// label is 7 bytes, ASCII
-				label = Encoding.ASCII.GetString(logData, 8, 7).TrimEnd(new Char[] {'\0'} );
+				label = Encoding.ASCII.GetString(logData, 8, LabelLength).TrimEnd(new Char[] {'\0'} );
 
 				// quality is 1 byte
 				quality = logData[15];
@@ -83,9 +83,7 @@ namespace Garvevex.Satlink
 			}
 			else
 			{
-				String excString;
-				excString = "Attempted to set log entry contents from ill-sized data array.";
-				throw new LogEntryTypeException(excString); 
+				throw new LogEntryTypeException("Attempted to set log entry contents from ill-sized data array.");
 			}
 		}
 
@@ -109,9 +107,9 @@ namespace Garvevex.Satlink
 			// The invariant culture keeps the decimal point, so a decimal comma never adds a column.
 			sb.Append(this.value.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",");
 
-			if (this.quality == 0x01)
+			if (this.quality == Good)
 				sb.Append("Good");
-			else if (this.quality == 0x02)
+			else if (this.quality == Bad)
 				sb.Append("Bad");				
 			else
 				sb.Append("Undefined");

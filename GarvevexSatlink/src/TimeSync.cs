@@ -26,9 +26,8 @@ namespace Garvevex.Satlink
 		{
 			Packet send = new Packet(EOpcodes.SatlinkTimeSet);
 			Packet receive = new Packet();
-			DateTime time = DateTime.Now + LocalTimeOffset;
-		
-			send.AddTime(time);
+
+			send.AddTime(DateTime.Now + LocalTimeOffset);
 
 			if (port.Send(send, receive))
 			{

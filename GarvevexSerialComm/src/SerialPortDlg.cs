@@ -22,7 +22,7 @@ namespace Garvevex.SerialComm
         private Button btnCancel = new Button();
 
         private string portName = "COM1";
-        private BaudRates baudRate = (BaudRates)9600;
+        private BaudRates baudRate = BaudRates.CBR_9600;
         private int dataBits = 8;
         private Parity parity = Parity.None;
         private StopBits stopBits = StopBits.One;

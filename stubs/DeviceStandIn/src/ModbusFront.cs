@@ -44,7 +44,7 @@ namespace DeviceStandIn
                     return;
                 pushedBack = first[0];
                 hasPushedBack = true;
-                EProtocols protocol = first[0] == (byte)':' ? EProtocols.ASCII : EProtocols.RTU;
+                EProtocols protocol = first[0] == ':' ? EProtocols.ASCII : EProtocols.RTU;
 
                 byte[] adu;
                 try

@@ -137,7 +137,6 @@ namespace DeviceStandIn
                     NetworkStream stream = client.GetStream();
                     switch (front)
                     {
-                        // Each front adds its case here: case "xpert": new XpertConsole(device, stream).Run(); break;
                         case "xpert": case "alpha": case "radar": case "bubbler": case "satlink3": new XpertConsole(device, client).Run(); break;
                         case "redirector": new Redirector(device, client).Run(); break;
                         case "modbus-xpert": case "modbus-alpha": case "modbus-sdr": new ModbusFront(device, stream).Run(); break;
